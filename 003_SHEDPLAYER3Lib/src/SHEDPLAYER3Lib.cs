@@ -48,6 +48,10 @@ namespace SHEDPLAYER3Lib
 	[ComImport, Guid("DF5D0137-4BB9-4915-A8B9-82E1CC1D4777"), TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FDispatchable)]
 	public interface IShedPlayer3Ctl
 	{
+		[DispId(-510)]
+		uint FillColor { [MethodImpl(MethodImplOptions.InternalCall), DispId(-510)] get; [MethodImpl(MethodImplOptions.InternalCall), DispId(-510)] [param: In] set; }
+		[DispId(1)]
+		sbyte Playable { [MethodImpl(MethodImplOptions.InternalCall), DispId(1)] get; [MethodImpl(MethodImplOptions.InternalCall), DispId(1)] [param: In] set; }
 		/// <summary>
 		/// DispIds must match the control's type library, since late-bound callers dispatch by
 		/// these numbers, not by name.
@@ -71,6 +75,12 @@ namespace SHEDPLAYER3Lib
 	[Guid("A817E7A2-43FA-11D0-9E44-00AA00B6770A"), ComSourceInterfaces("SHEDPLAYER3Lib._IShedPlayer3CtlEvents\x0\x0"), TypeLibType(TypeLibTypeFlags.FCanCreate), ClassInterface(ClassInterfaceType.None), ComImport]
 	public class ShedPlayer3CtlClass : IShedPlayer3Ctl, ShedPlayer3Ctl, _IShedPlayer3CtlEvents_Event
 	{
+		[DispId(-510)]
+		public virtual extern uint FillColor { [MethodImpl(MethodImplOptions.InternalCall), DispId(-510)] get; [MethodImpl(MethodImplOptions.InternalCall), DispId(-510)] [param: In] set; }
+		[DispId(1)]
+		public virtual extern sbyte Playable { [MethodImpl(MethodImplOptions.InternalCall), DispId(1)] get; [MethodImpl(MethodImplOptions.InternalCall), DispId(1)] [param: In] set; }
+		public virtual extern event _IShedPlayer3CtlEvents_TrimChangedEventHandler TrimChanged;
+		public virtual extern event _IShedPlayer3CtlEvents_InfoClickedEventHandler InfoClicked;
 		[MethodImpl(MethodImplOptions.InternalCall), DispId(10)]
 		public virtual extern int addMovie([In, MarshalAs(UnmanagedType.BStr)] string movieFile);
 		[MethodImpl(MethodImplOptions.InternalCall), DispId(11)]
@@ -96,6 +106,18 @@ namespace SHEDPLAYER3Lib
 		void InfoClicked();
 	}
 
+
+	[ComImport, Guid("DF5D0137-4BB9-4915-A8B9-82E1CC1D4777"), CoClass(typeof(ShedPlayer3CtlClass))]
+	public interface ShedPlayer3Ctl : IShedPlayer3Ctl, _IShedPlayer3CtlEvents_Event
+	{
+	}
+
+	[ComEventInterface(typeof(_IShedPlayer3CtlEvents), typeof(_IShedPlayer3CtlEvents_EventProvider)), TypeLibType(TypeLibTypeFlags.FHidden), ComVisible(false)]
+	public interface _IShedPlayer3CtlEvents_Event
+	{
+		event _IShedPlayer3CtlEvents_TrimChangedEventHandler TrimChanged;
+		event _IShedPlayer3CtlEvents_InfoClickedEventHandler InfoClicked;
+	}
 
 	[ComVisible(false)]
 	public delegate void _IShedPlayer3CtlEvents_TrimChangedEventHandler();
