@@ -41,6 +41,45 @@ namespace conversionDLL
         
         public void SetAppending([MarshalAs(UnmanagedType.U1)]bool bAppending)
             => Module1.dllAsfSetAppending(muxer, bAppending);
+
+        public void SetTitle(string title)
+        {
+            var t = stackalloc sbyte[title.Length * 3 + 1];
+            Module1.dllAsfSetTitle(muxer, Module1.String2CharPtr(title, t));
+        }
+
+        public void SetTrimDetails(TrimPoints trim)
+        {
+            VDTrimDetails details;
+            details.startMs = (ulong)trim.startMs;
+            details.endMs = (ulong)trim.endMs;
+            Module1.dllAsfSetTrimDetails(muxer, &details);
+        }
+
+        public void SetShowTimeCode([MarshalAs(UnmanagedType.U1)]bool bShow, int maker, int model, long datetime, string setupFile)
+        {
+            var f = stackalloc sbyte[setupFile.Length * 3 + 1];
+            Module1.dllAsfSetShowTimeCode(muxer, bShow, maker, model, (ulong)datetime, Module1.String2CharPtr(setupFile, f));
+        }
+
+        public static int SetProcessPath(string path, int port, [MarshalAs(UnmanagedType.U1)]bool bStart)
+        {
+            var p = stackalloc sbyte[path.Length * 3 + 1];
+            return Module1.dllAsfSetProcessPath(Module1.String2CharPtr(path, p), port, bStart);
+        }
+
+        /// <summary>
+        /// Muxes the raw video (a file or a pipe) and the optional WAV audio into outfile, with
+        /// the clip details that info points to. 0 is success.
+        /// </summary>
+        public int Convert(string yuv, string wav, IntPtr info, string outfile)
+        {
+            var y = stackalloc sbyte[yuv.Length * 3 + 1];
+            var w = stackalloc sbyte[(wav ?? "").Length * 3 + 1];
+            var o = stackalloc sbyte[outfile.Length * 3 + 1];
+            return Module1.dllAsfConvert(muxer, Module1.String2CharPtr(yuv, y), wav == null ? null : Module1.String2CharPtr(wav, w),
+                (VDVideoInfo*)info.ToPointer(), Module1.String2CharPtr(outfile, o));
+        }
         
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)]bool disposing)
         {
@@ -59,6 +98,13 @@ namespace conversionDLL
     public class NativeAVCHD
     {
         protected unsafe void* vid;
+
+        public unsafe void init(string infile, string outfile)
+        {
+            var i = stackalloc sbyte[infile.Length * 3 + 1];
+            var o = stackalloc sbyte[outfile.Length * 3 + 1];
+            vid = Module1.createVideoConverter(Module1.String2CharPtr(infile, i), Module1.String2CharPtr(outfile, o), null);
+        }
 
         public unsafe void cleanup()
         {
@@ -129,6 +175,52 @@ namespace conversionDLL
         
         public static void setFileSize(long nSize)
             => Module1._setFileSize((int)nSize);
+
+        /// <summary>
+        /// Reads a clip into a newly allocated details block, freed with freeFormatContext. Zero
+        /// when the clip can't be read; the library's log says why.
+        /// </summary>
+        public static IntPtr getFormatContext(string filename, int nSeqSize)
+        {
+            var name = stackalloc sbyte[filename.Length * 3 + 1];
+            VideoReader reader;
+            VDMovieDesc desc;
+            Module1.VideoReaderCtor(&reader, Module1.String2CharPtr(filename, name), nSeqSize, null);
+            if (Module1.VideoReaderGetCount(&reader) == 0)
+                return IntPtr.Zero;
+            Module1.MovieDescCtor(&desc);
+            Module1.VideoReaderGetMovieDesc(&reader, &desc);
+            var info = (VDVideoInfo*)Module1.@new((uint)sizeof(VDVideoInfo));
+            Module1.MovieDescToVideoInfo(&desc, info);
+            return new IntPtr(info);
+        }
+
+        public static int splitMTS(string infile, int nSeqSize, string video_outfile, string audio_outfile)
+        {
+            var i = stackalloc sbyte[infile.Length * 3 + 1];
+            var v = stackalloc sbyte[video_outfile.Length * 3 + 1];
+            var a = stackalloc sbyte[audio_outfile.Length * 3 + 1];
+            return Module1.split_mts(Module1.String2CharPtr(infile, i), nSeqSize, Module1.String2CharPtr(video_outfile, v), Module1.String2CharPtr(audio_outfile, a));
+        }
+
+        public static int splitMTSWithTrim(string infile, int nSeqSize, string video_outfile, string audio_outfile, TrimPoints trim)
+        {
+            var i = stackalloc sbyte[infile.Length * 3 + 1];
+            var v = stackalloc sbyte[video_outfile.Length * 3 + 1];
+            var a = stackalloc sbyte[audio_outfile.Length * 3 + 1];
+            VDTrimDetails details;
+            details.startMs = (ulong)trim.startMs;
+            details.endMs = (ulong)trim.endMs;
+            return Module1.split_mts_with_trim(Module1.String2CharPtr(infile, i), nSeqSize, Module1.String2CharPtr(video_outfile, v), Module1.String2CharPtr(audio_outfile, a), (nint)(&details));
+        }
+
+        /// <summary>Writes a width x height picture of the clip to outfile. 0 is success.</summary>
+        public static int createThumbnailFile(string infile, string outfile, int width, int height)
+        {
+            var i = stackalloc sbyte[infile.Length * 3 + 1];
+            var o = stackalloc sbyte[outfile.Length * 3 + 1];
+            return Module1.createThumbnail(Module1.String2CharPtr(infile, i), Module1.String2CharPtr(outfile, o), width, height);
+        }
 
         public static FormatDetailsClass getFormatDetails(IntPtr ptr)
         {

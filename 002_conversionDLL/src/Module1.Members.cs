@@ -1,0 +1,237 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+using c;
+
+internal enum __enative_startup_state
+{
+    __uninitialized,
+    __initializing,
+    __initialized
+}
+
+/// <summary>
+/// The members of Module1 that its decompiled half names but does not hold: the library's
+/// globals, the splitter entry, the details-block readers, and the C++ runtime's start-up helpers.
+/// </summary>
+internal partial class Module1
+{
+    internal static double g_percentage = -1.0;
+    internal static int g_pulldown_pattern;
+    internal static int g_received_sigterm;
+    internal static int g_jm_max_frames = -1;
+    internal static int g_default_filesize;
+    internal static int hGlobalPipe;
+    internal static bool rq;
+    internal static bool wb;
+
+    [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    internal unsafe static extern int createThumbnail(sbyte* p0, sbyte* p1, int p2, int p3);
+
+    /// <summary>
+    /// Splits a clip into its elementary video and its audio; trim points to a VDTrimDetails, or
+    /// is 0 to keep the whole clip. Returns -1 when the clip can't be read.
+    /// </summary>
+    internal unsafe static int split_mts_with_trim(sbyte* file_name, int nSeqSize, sbyte* videofilename, sbyte* audiofilename, nint trim)
+    {
+        VideoReader reader;
+        VideoReaderCtor(&reader, file_name, nSeqSize, null);
+        if (VideoReaderGetCount(&reader) == 0)
+        {
+            return -1;
+        }
+        VideoReaderSplitTrimmed(&reader, videofilename, audiofilename, (VDTrimDetails*)trim);
+        return 0;
+    }
+
+    /// <summary>Duration in milliseconds, at offset 4 of the details block.</summary>
+    internal unsafe static int adg(VDVideoInfo* info)
+    {
+        return *(int*)((byte*)info + 4);
+    }
+
+    /// <summary>Bit rate, at offset 8 of the details block.</summary>
+    internal unsafe static int adh(VDVideoInfo* info)
+    {
+        return *(int*)((byte*)info + 8);
+    }
+
+    /// <summary>Allocates a native buffer, freed with delete.</summary>
+    internal unsafe static void* adv(uint size)
+    {
+        return @new(size);
+    }
+
+    internal static void _conversionCleanup()
+    {
+        hGlobalPipe = 0;
+    }
+
+    // C++ runtime start-up and shutdown state.
+    internal static bool vh;
+    internal static bool vi;
+    internal static bool vj;
+    internal static bool vs;
+    internal static int vk;
+    internal static uint vw;
+    internal unsafe static delegate*<void>* vx;
+    internal unsafe static delegate*<void>* vy;
+    internal static uint __native_dllmain_reason = uint.MaxValue;
+    internal static uint __native_vcclrit_reason = uint.MaxValue;
+    internal static __enative_startup_state __native_startup_state;
+
+    /// <summary>Whether this module has per-appdomain initialization.</summary>
+    internal static bool abg()
+    {
+        return true;
+    }
+
+    /// <summary>Whether this module has per-process (native) initialization.</summary>
+    internal static bool abh()
+    {
+        return true;
+    }
+
+    internal unsafe static void aby(LanguageSupport* self)
+    {
+        if (abh() && !vj)
+        {
+            InitializeDefaultAppDomain(self);
+        }
+        InitializeUninitializer(self);
+        vh = true;
+        vi = true;
+    }
+
+    internal static void abk()
+    {
+        __native_startup_state = __enative_startup_state.__initialized;
+        vs = true;
+        vj = true;
+    }
+
+    internal unsafe static void acb()
+    {
+        UninitializeDefaultDomainCallback(null);
+    }
+
+    internal unsafe static void aco(object value)
+    {
+        lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
+    }
+
+    internal unsafe static object acp()
+    {
+        return lockHandle == null ? null : GCHandle.FromIntPtr(new IntPtr(lockHandle)).Target;
+    }
+
+    internal unsafe static void acq()
+    {
+        if (lockHandle != null)
+        {
+            GCHandle.FromIntPtr(new IntPtr(lockHandle)).Free();
+            lockHandle = null;
+        }
+    }
+
+    /// <summary>Runs the appdomain's exit list, last registered first, then frees it.</summary>
+    internal unsafe static void _app_exit_callback()
+    {
+        RunExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain);
+    }
+
+    /// <summary>Runs the process exit list, last registered first, then frees it.</summary>
+    internal unsafe static void _exit_callback()
+    {
+        RunExitList(ref vx, ref vy);
+    }
+
+    private unsafe static void RunExitList(ref delegate*<void>* encodedBegin, ref delegate*<void>* encodedEnd)
+    {
+        if (encodedBegin == null)
+        {
+            return;
+        }
+        delegate*<void>* begin = (delegate*<void>*)DecodePointer(encodedBegin);
+        delegate*<void>* end = (delegate*<void>*)DecodePointer(encodedEnd);
+        while (--end >= begin)
+        {
+            if (*end != null)
+            {
+                (*end)();
+            }
+        }
+        Marshal.FreeHGlobal(new IntPtr(begin));
+        encodedBegin = null;
+        encodedEnd = null;
+    }
+
+    /// <summary>Destroys a map: every node below the root.</summary>
+    internal unsafe static void yc(std.da* self)
+    {
+        TreeErase(self, *TreeRoot(self));
+    }
+
+    /// <summary>Assigns _Count characters of _Right from _Roff to the wide string self.</summary>
+    internal unsafe static std.cb* yi(std.cb* self, std.cb* _Right, uint _Roff, uint _Count)
+    {
+        uint size = WideStringSize(_Right) - _Roff;
+        if (_Count < size)
+        {
+            size = _Count;
+        }
+        char* source = (8u <= *((uint*)((byte*)_Right + 20))) ? (char*)(*(int*)_Right) : (char*)_Right;
+        if (8u <= size)
+        {
+            *(int*)self = (int)WideCharAllocate(null, size + 1);
+            *(int*)((byte*)self + 20) = (int)size;
+        }
+        char* buffer = (8u <= *((uint*)((byte*)self + 20))) ? (char*)(*(int*)self) : (char*)self;
+        wmemmove(buffer, source + _Roff, size);
+        WideStringEos(self, size);
+        return self;
+    }
+
+    /// <summary>Allocates _Count map nodes of 48 bytes.</summary>
+    internal unsafe static void* aao(uint _Count, int __unnamed001)
+    {
+        return @new(_Count * 48u);
+    }
+
+    /// <summary>Allocates _Count wide characters.</summary>
+    internal unsafe static void* aap(uint _Count, int __unnamed001)
+    {
+        return @new(_Count * 2u);
+    }
+
+    /// <summary>Moves a map iterator to the next node in key order.</summary>
+    internal unsafe static void aaj(std.dt* self)
+    {
+        std.ds._Node* node = IteratorNode(self);
+        if (*NodeIsNil(node) != 0)
+        {
+            return;
+        }
+        if (*NodeIsNil(*NodeRight(node)) == 0)
+        {
+            node = *NodeRight(node);
+            while (*NodeIsNil(*NodeLeft(node)) == 0)
+            {
+                node = *NodeLeft(node);
+            }
+        }
+        else
+        {
+            std.ds._Node* parent;
+            while (*NodeIsNil(parent = *NodeParent(node)) == 0 && node == *NodeRight(parent))
+            {
+                node = parent;
+            }
+            node = parent;
+        }
+        *(int*)self = (int)node;
+    }
+}
