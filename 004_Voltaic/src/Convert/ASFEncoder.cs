@@ -1,9 +1,7 @@
 using System;
 using System.Text;
 using conversionDLL;
-using conversionDLL.domain;
 using System.Windows.Forms;
-using conversionDLL.util;
 
 namespace Voltaic.Convert
 {

@@ -94,7 +94,7 @@ namespace Voltaic.Convert
         Processor processor = Processor.NONE;
         bool promptUser = true;
         String filename = null;
-        FormatDetails details = null;
+        FormatDetails details;
         String outname = null;
         Boolean addTitle = false;
         Boolean doTrim = false;

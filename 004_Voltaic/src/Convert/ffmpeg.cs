@@ -1,6 +1,7 @@
 namespace Voltaic.Convert
 {
     using conversionDLL;
+    using Decoder = conversionDLL.Decoder;
     using System;
     using System.Diagnostics;
     using System.IO;

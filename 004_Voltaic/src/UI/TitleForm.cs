@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Resources;
 using System.Windows.Forms;
+using Voltaic.Util;
 
 namespace Voltaic.UI
 {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Windows.Forms;
-using conversionDLL.domain;
-using Voltaic.UI.util;
 using System.Management;
 using System.Threading;
 
@@ -87,6 +85,8 @@ namespace Voltaic.Util
         public const int OUTPUT_FORMAT_MOV = 2;
         public const int OUTPUT_FORMAT_YOUTUBE = 3;
         public const int OUTPUT_FORMAT_AVCHD = 4;
+
+        public enum OutputFormat { WMV = OUTPUT_FORMAT_WMV, AVI = OUTPUT_FORMAT_AVI, MOV = OUTPUT_FORMAT_MOV, YOUTUBE = OUTPUT_FORMAT_YOUTUBE, AVCHD = OUTPUT_FORMAT_AVCHD, VOB, MPEG2 };
 
         // Output resolution
         public const int OUTPUT_RESOLUTION_SAME = 0;

@@ -35,7 +35,7 @@ namespace Voltaic.Util
 			// The invariant culture always uses "." as the decimal separator. For example, 29.97
 			// gives "29.97" even where the user culture writes "29,97".
 			System.Globalization.NumberFormatInfo nFI = (System.Globalization.NumberFormatInfo)cI.GetFormat(typeof(System.Globalization.NumberFormatInfo));
-			return Convert.ToString(fps, nFI);
+			return System.Convert.ToString(fps, nFI);
 		}
 
 		/// <summary>

@@ -1,0 +1,11 @@
+namespace Voltaic.Convert
+{
+    enum ConvStatus
+    {
+        NOTSTARTED,
+        INPROGRESS,
+        COMPLETED,
+        ERROR,
+        USERSTOPPED
+    }
+}
