@@ -1,0 +1,24 @@
+#!/bin/bash
+# Stand-in for lib/ffmpeg.exe, the Windows build of ffmpeg the program starts: hands on to
+# Debian's ffmpeg. Windows paths become native ones (a backslash is a slash, a drive letter is
+# dropped, \\.\pipe\NAME is the FIFO pipe/NAME here), and options that today's ffmpeg dropped
+# are translated (-deinterlace is the yadif filter, -b the video bit rate).
+args=(-nostdin -y -hide_banner)
+while [ $# -gt 0 ]; do
+    case "$1" in
+        -deinterlace) args+=(-vf yadif) ;;
+        -b) args+=(-b:v "$2"); shift ;;
+        *\\*)
+            path="${1#\\\\.\\}"
+            path="${path#[A-Za-z]:}"
+            path="${path//\\//}"
+            if [[ "$path" == pipe/* ]]; then
+                mkdir -p pipe
+                [ -p "$path" ] || mkfifo "$path"
+            fi
+            args+=("$path") ;;
+        *) args+=("$1") ;;
+    esac
+    shift
+done
+exec ffmpeg "${args[@]}"
