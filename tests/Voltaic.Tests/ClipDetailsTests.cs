@@ -1,0 +1,24 @@
+using System;
+using System.IO;
+using Voltaic.Convert;
+using Xunit;
+
+namespace Voltaic.Tests
+{
+    public class ClipDetailsTests
+    {
+        [Fact]
+        public void GetFileDetailsReadsStreamsSizeAndDuration()
+        {
+            string clip = Clips.Mts("details", 3);
+            var details = new ffmpeg().GetFileDetails(clip, 1);
+            Assert.Equal(2, details.nCodecs);
+            Assert.Equal("Video", details.codecs[0].codec_type_name);
+            Assert.Equal(320, details.codecs[0].width);
+            Assert.Equal(25000, details.codecs[0].fps1000);
+            Assert.Equal("AC3", details.codecs[1].codec_id_name);
+            Assert.Equal(new FileInfo(clip).Length, details.file_size);
+            Assert.InRange(details.duration, 2900, 3200);
+        }
+    }
+}
