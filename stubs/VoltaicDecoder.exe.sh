@@ -4,6 +4,7 @@
 # pipe/NAME here), with Debian's ffmpeg, and prints "Percentage = N" lines as it goes.
 native() {
     local path="${1#\\\\.\\}"
+    path="${path#\\.\\}"
     path="${path#[A-Za-z]:}"
     echo "${path//\\//}"
 }

@@ -10,6 +10,7 @@ while [ $# -gt 0 ]; do
         -b) args+=(-b:v "$2"); shift ;;
         *\\*)
             path="${1#\\\\.\\}"
+            path="${path#\\.\\}"
             path="${path#[A-Za-z]:}"
             path="${path//\\//}"
             if [[ "$path" == pipe/* ]]; then

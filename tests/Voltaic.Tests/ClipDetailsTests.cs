@@ -20,5 +20,25 @@ namespace Voltaic.Tests
             Assert.Equal(new FileInfo(clip).Length, details.file_size);
             Assert.InRange(details.duration, 2900, 3200);
         }
+
+        [Fact]
+        public void CreateThumbnailFileWritesAPictureOfTheClip()
+        {
+            string thumbnail = Path.Combine(Clips.Folder, "thumbnail.png");
+            Assert.True(new ffmpeg().CreateThumbnailFile(Clips.Mts("details", 3), thumbnail, 160, 90));
+            Assert.Equal("png,160,90", Clips.Probe(thumbnail, "stream=codec_name,width,height").Replace("\n", ","));
+            Assert.False(new ffmpeg().CreateThumbnailFile(Path.Combine(Clips.Folder, "missing.MTS"), thumbnail, 160, 90));
+        }
+
+        [Fact]
+        public void GetFileDetailsReportsWhyAFileIsNotAClip()
+        {
+            string text = Path.Combine(Clips.Folder, "notes.MTS");
+            Directory.CreateDirectory(Clips.Folder);
+            File.WriteAllText(text, "not a movie");
+            Exception error = Assert.Throws<Exception>(() => new ffmpeg().GetFileDetails(text, 1));
+            Assert.StartsWith("Error Details:", error.Message);
+            Assert.Contains("Invalid data", error.Message);
+        }
     }
 }

@@ -9,6 +9,11 @@ namespace Voltaic.Tests
     {
         public static readonly string Folder = Path.Combine(Path.GetTempPath(), "voltaic-tests-" + Process.GetCurrentProcess().Id);
 
+        static Clips()
+        {
+            AppDomain.CurrentDomain.DomainUnload += delegate { Directory.Delete(Folder, true); };
+        }
+
         /// <summary>H.264 with AC-3 audio in an MPEG transport stream, as AVCHD camcorders write.</summary>
         public static string Mts(string name, int seconds)
         {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using conversionDLL;
 using Voltaic.Convert;
 using Voltaic.UI.Properties;
@@ -25,24 +26,165 @@ namespace Voltaic.Tests
         public void Dispose()
         {
             File.Delete("Voltaic.ini");
+            ffmpeg.setDemoCutoffSize(0);
         }
 
-        private ConvProgress convert(string clip, int format, TrimPoints trim = null)
+        private static Converter start(Converter converter, string clip, TrimPoints trim = null, bool addTitle = false)
+        {
+            converter.setConversion(clip, new ffmpeg().GetFileDetails(clip, 1), Path.GetFileNameWithoutExtension(clip), addTitle, trim != null, trim);
+            return converter;
+        }
+
+        private static ConvProgress convert(string clip, int format, TrimPoints trim = null, bool addTitle = false)
         {
             Settings.Default.outputFormat = format;
-            var converter = new Converter(false);
-            converter.setConversion(clip, new ffmpeg().GetFileDetails(clip, 1), Path.GetFileNameWithoutExtension(clip), false, trim != null, trim);
+            Converter converter = start(new Converter(false), clip, trim, addTitle);
             converter.runConvert();
             return converter.checkProgress();
         }
 
-        [Fact]
-        public void ConvertsToWmv()
+        private static ConvProgress completed(ConvProgress progress, string extension)
         {
-            ConvProgress progress = convert(Clips.Mts("wmv", 3), 0);
-            Assert.True(progress.status == ConvStatus.COMPLETED, progress.details);
+            Assert.True(progress.status == ConvStatus.COMPLETED, progress.status + ": " + progress.details);
+            Assert.EndsWith(extension, progress.final_filename);
+            return progress;
+        }
+
+        private static double duration(ConvProgress progress)
+        {
+            return double.Parse(Clips.Probe(progress.final_filename, "format=duration"), System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        [Fact]
+        public void WmvGetsTheTitleAndTheFullAudioBesideIt()
+        {
+            Settings.Default.extractAudio = true;
+            Settings.Default.outputResolution = 1;
+            ConvProgress progress = completed(convert(Clips.Mts("wmv", 3), 0, null, true), ".wmv");
             Assert.Equal("wmv2", Clips.Probe(progress.final_filename, "stream=codec_name"));
+            Assert.Equal("1280,720", Clips.Probe(progress.final_filename, "stream=width,height").Replace("\n", ","));
             Assert.Equal("wmav2", Clips.Probe(progress.final_filename, "stream=codec_name", "a:0"));
+            Assert.Equal("wmv", Clips.Probe(progress.final_filename, "format_tags=title"));
+            Assert.InRange(duration(progress), 2.8, 3.3);
+            Assert.True(File.Exists(Path.Combine(output, "wmv.wav")));
+        }
+
+        [Fact]
+        public void YouTubeIsWmvAtItsOwnResolution()
+        {
+            Settings.Default.outputResolution = 0;
+            Settings.Default.youtubeResolution = 2;
+            ConvProgress progress = completed(convert(Clips.Mts("youtube", 2), 3), ".wmv");
+            Assert.Equal("960,540", Clips.Probe(progress.final_filename, "stream=width,height").Replace("\n", ","));
+        }
+
+        [Fact]
+        public void AviIsDecodedThroughThePipeAndEncodedByFfmpeg()
+        {
+            ConvProgress progress = completed(convert(Clips.Mts("avi", 3), 1), ".avi");
+            Assert.Equal("msmpeg4v2", Clips.Probe(progress.final_filename, "stream=codec_name"));
+            Assert.Equal("wmav2", Clips.Probe(progress.final_filename, "stream=codec_name", "a:0"));
+            Assert.InRange(duration(progress), 2.8, 3.3);
+        }
+
+        [Fact]
+        public void MovWithPcmAudioBecomesMov()
+        {
+            ConvProgress progress = completed(convert(Clips.Mov("mov", 2), 2), ".mov");
+            Assert.Equal("mpeg4", Clips.Probe(progress.final_filename, "stream=codec_name"));
+            Assert.Equal("pcm_s32le", Clips.Probe(progress.final_filename, "stream=codec_name", "a:0"));
+        }
+
+        [Fact]
+        public void AvchdIsH264WithAc3InATransportStream()
+        {
+            ConvProgress progress = completed(convert(Clips.Mts("avchd", 3), 4), ".m2ts");
+            Assert.StartsWith("h264", Clips.Probe(progress.final_filename, "stream=codec_name"));
+            Assert.StartsWith("ac3", Clips.Probe(progress.final_filename, "stream=codec_name", "a:0"));
+            Assert.Equal("mpegts", Clips.Probe(progress.final_filename, "format=format_name"));
+            Assert.InRange(duration(progress), 2.8, 3.4);
+        }
+
+        [Fact]
+        public void VoltaicIniRunsFfmpegAloneWithItsBitRate()
+        {
+            File.WriteAllText("Voltaic.ini", "[Voltaic]\r\nffmpegOnly=true\r\nbit_rate=300k\r\n");
+            Settings.Default.outputFormat = 1;
+            Converter converter = start(new Converter(false), Clips.Mts("ffmpegonly", 2));
+            converter.runConvert();
+            ConvProgress progress = completed(converter.checkProgress(), ".avi");
+            Assert.Equal(1, progress.nstages);
+            Assert.Contains("bit rate = 300k", converter.getLog().getText());
+            Assert.Contains("FFMPEG", converter.getLog().getText());
+        }
+
+        [Fact]
+        public void JoinAppendsEveryClipToOneOutput()
+        {
+            Settings.Default.outputFormat = 0;
+            Settings.Default.joinMovies = true;
+            Converter converter = new Converter(true);
+            start(converter, Clips.Mts("first", 2)).runConvert();
+            string joined = completed(converter.checkProgress(), ".wmv").final_filename;
+            start(converter, Clips.Mts("second", 3)).runConvert();
+            converter.endFullConversion();
+            ConvProgress progress = completed(converter.checkProgress(), ".wmv");
+            Assert.Equal(joined, progress.final_filename);
+            Assert.InRange(duration(progress), 4.7, 5.4);
+            Assert.Single(Directory.GetFiles(output, "*.wmv"));
+        }
+
+        [Fact]
+        public void TrimKeepsOnlyThatPart()
+        {
+            TrimPoints trim = new TrimPoints();
+            trim.startMs = 1000;
+            trim.endMs = 3000;
+            Assert.InRange(duration(completed(convert(Clips.Mts("trim", 6), 0, trim), ".wmv")), 1.8, 2.3);
+        }
+
+        [Fact]
+        public void TheTrialCutOffEndsTheOutputAtTenSeconds()
+        {
+            ffmpeg.setDemoCutoffSize(10000);
+            Assert.InRange(duration(completed(convert(Clips.Mts("long", 12), 4), ".m2ts")), 9.5, 10.3);
+        }
+
+        [Fact]
+        public void StopEndsARunningConversionAsStopped()
+        {
+            Settings.Default.outputFormat = 1;
+            Converter converter = start(new Converter(false), Clips.Make("stop.MTS", 90, "-c:v libx264 -preset ultrafast -pix_fmt yuv420p -c:a ac3 -f mpegts"));
+            Thread worker = new Thread(converter.runConvert);
+            worker.Start();
+            ConvProgress progress;
+            do
+            {
+                Thread.Sleep(200);
+                progress = converter.checkProgress();
+            } while (worker.IsAlive && !(progress.stage == 3 && progress.percentage > 0));
+            Assert.Equal(ConvStatus.INPROGRESS, progress.status);
+            converter.stop();
+            Assert.True(worker.Join(30000));
+            Assert.Equal(ConvStatus.USERSTOPPED, converter.checkProgress().status);
+        }
+
+        [Fact]
+        public void AMissingTempFolderGivesItsMessage()
+        {
+            Settings.Default.tempDirectoryLocation = Path.Combine(output, "missing");
+            ConvProgress progress = convert(Clips.Mts("notemp", 1), 1);
+            Assert.Equal(ConvStatus.ERROR, progress.status);
+            Assert.StartsWith("The temporary directory '" + Settings.Default.tempDirectoryLocation + "' does not exist", progress.details);
+        }
+
+        [Fact]
+        public void AnUnknownAudioFormatIsRefused()
+        {
+            string clip = Clips.Make("aac.MTS", 1, "-c:v libx264 -preset ultrafast -pix_fmt yuv420p -c:a aac -f mpegts");
+            ConvProgress progress = convert(clip, 0);
+            Assert.Equal(ConvStatus.ERROR, progress.status);
+            Assert.Equal("Unable to process the audio format in the video file", progress.details);
         }
     }
 }
