@@ -296,7 +296,7 @@ namespace Voltaic.UI
 			this.trimmedColumn.HeaderText = "Trimmed";
 			this.trimmedColumn.Name = "trimmedColumn";
 			this.trimmedColumn.ReadOnly = true;
-			this.trimmedColumn.Width = 90;
+			this.trimmedColumn.Width = 110;
 			// 
 			// progressColumn
 			// 
@@ -408,8 +408,10 @@ namespace Voltaic.UI
 					if (!ff.CreateThumbnailFile(file, data.details.thumbnailName, thumbnailBox.Width, thumbnailBox.Height))
 						data.details.thumbnailName = null;
 					data.playlistId = previewer.addMovie(file);
-					int row = fileConversionList.Rows.Add(true, file, FileDetails.renderDuration(data.details.duration), "", VoltaicConstants.NOT_STARTED);
-					fileConversionList.Rows[row].Tag = data;
+					DataGridViewRow row = new DataGridViewRow();
+					row.CreateCells(fileConversionList, true, file, FileDetails.renderDuration(data.details.duration), "", VoltaicConstants.NOT_STARTED);
+					row.Tag = data;
+					fileConversionList.Rows.Add(row);
 				}
 				catch (Exception ex)
 				{
@@ -442,7 +444,7 @@ namespace Voltaic.UI
 			if (data == null)
 				return;
 			previewer.showMovie(data.playlistId);
-			thumbnailBox.ImageLocation = data.details.thumbnailName;
+			thumbnailBox.BackgroundImage = data.details.thumbnailName != null ? Image.FromFile(data.details.thumbnailName) : null;
 		}
 
 		/// <summary>The previewer's trim points are in seconds; the clip keeps them in ms.</summary>
@@ -489,6 +491,7 @@ namespace Voltaic.UI
 					return;
 			}
 
+			fileConversionList.EndEdit();
 			List<ConversionJob> newJobs = new List<ConversionJob>();
 			foreach (DataGridViewRow row in fileConversionList.Rows)
 			{

@@ -241,6 +241,7 @@ namespace Voltaic.UI.Properties {
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.ComponentModel.BrowsableAttribute(false)]
         public string licenceKey {
             get {
                 return ((string)(this["licenceKey"]));
@@ -253,6 +254,7 @@ namespace Voltaic.UI.Properties {
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.ComponentModel.BrowsableAttribute(false)]
         public string customerName {
             get {
                 return ((string)(this["customerName"]));
@@ -265,6 +267,7 @@ namespace Voltaic.UI.Properties {
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.ComponentModel.BrowsableAttribute(false)]
         public string customerEmail {
             get {
                 return ((string)(this["customerEmail"]));
@@ -277,6 +280,7 @@ namespace Voltaic.UI.Properties {
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("1")]
+        [global::System.ComponentModel.BrowsableAttribute(false)]
         public int affiliateId {
             get {
                 return ((int)(this["affiliateId"]));
