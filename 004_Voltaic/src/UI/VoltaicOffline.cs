@@ -239,8 +239,8 @@ namespace Voltaic.UI
 		{
             System.Security.Principal.WindowsIdentity usr = System.Security.Principal.WindowsIdentity.GetCurrent();
 
-            this.textUSER.Text = usr.Name.Split('\\')[1];
-            this.textDOMAIN.Text = usr.Name.Split('\\')[0];
+            this.textUSER.Text = usr.Name.Substring(usr.Name.IndexOf('\\') + 1);
+            this.textDOMAIN.Text = usr.Name.Contains("\\") ? usr.Name.Split('\\')[0] : Environment.UserDomainName;
             
 			// The password box has TabIndex 0 and takes focus, so the user can type the password
 			// and press Enter to accept.

@@ -30,11 +30,12 @@ namespace Voltaic.Util
         /// </summary>
         private Boolean retryCall(Exception ex, SoapHttpClientProtocol service)
         {
-            string message = ex.Message;
+            string message = ex.Message + " " + ((ex as WebException)?.Response as HttpWebResponse)?.StatusCode;
             if (message != null)
             {
                 message = message.ToLower();
-                // Matched on message text, so any message containing "407" or "authentica"
+                // Matched on message text and the HTTP status, if any (Mono's SOAP client leaves
+                // the status out of its message), so any message containing "407" or "authentica"
                 // triggers the credential prompt, whatever the exception type.
                 if (message.Contains("407") || message.Contains("authentica"))
                 {
