@@ -677,9 +677,14 @@ static void timecode_filter(Muxer *m, char *filter, size_t size)
         fclose(f);
     }
     size_t j = 0;
-    for (size_t i = 0; format[i] && j + 3 < sizeof escaped; i++) {
-        if (format[i] == ':' || format[i] == '\'' || format[i] == '\\')
-            escaped[j++] = '\\';
+    /* A colon of the format is escaped for the option parser and again for drawtext. */
+    for (size_t i = 0; format[i] && j + 5 < sizeof escaped; i++) {
+        if (format[i] == '\'' || format[i] == '\\')
+            continue;
+        if (format[i] == ':') {
+            memcpy(escaped + j, "\\\\\\", 3);
+            j += 3;
+        }
         escaped[j++] = format[i];
     }
     escaped[j] = 0;

@@ -56,10 +56,12 @@ namespace Voltaic.Tests
         }
 
         [Fact]
-        public void WmvGetsTheTitleAndTheFullAudioBesideIt()
+        public void WmvGetsItsSizeTitleTimeCodeAndTheFullAudioBesideIt()
         {
             Settings.Default.extractAudio = true;
             Settings.Default.outputResolution = 1;
+            Settings.Default.overlayTimecode = true;
+            Settings.Default.dofRotate = true;
             ConvProgress progress = completed(convert(Clips.Mts("wmv", 3), 0, null, true), ".wmv");
             Assert.Equal("wmv2", Clips.Probe(progress.final_filename, "stream=codec_name"));
             Assert.Equal("1280,720", Clips.Probe(progress.final_filename, "stream=width,height").Replace("\n", ","));
