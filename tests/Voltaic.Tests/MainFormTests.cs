@@ -150,7 +150,7 @@ namespace Voltaic.Tests
             Settings.Default.Reload();
             Assert.Equal(VoltaicConstants.OUTPUT_FORMAT_AVI, Settings.Default.outputFormat);
 
-            form.addFiles(new[] { Clips.Mts("stopped", 8), Clips.Mts("avi", 2) });
+            form.addFiles(new[] { Clips.Mts("stopped", 8), Clips.Mts("next", 2) });
             using (convert(Dialogs.Click("continueButton"), Dialogs.Click("okButton"), Dialogs.Click("okButton")))
             {
                 Dialogs.WaitFor(() => progress(0).StartsWith(VoltaicConstants.CONVERTING));
@@ -164,7 +164,7 @@ namespace Voltaic.Tests
             using (convert(Dialogs.Click("continueButton"), Dialogs.Click("okButton")))
                 waitUntilFinished(2);
             Assert.Equal(VoltaicConstants.COMPLETED, progress(1));
-            Assert.Equal("avi.avi", Path.GetFileName(Assert.Single(Directory.GetFiles(output, "*.avi"))));
+            Assert.Equal("next.avi", Path.GetFileName(Assert.Single(Directory.GetFiles(output, "*.avi"))));
         }
 
         [Fact]
