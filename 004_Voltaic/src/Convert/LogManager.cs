@@ -48,7 +48,7 @@ namespace Voltaic.Convert
 
         public static unsafe int start_file_logging(String filename)
         {
-            sbyte* buffer = stackalloc sbyte[filename.Length * 2 + 1];
+            sbyte* buffer = stackalloc sbyte[filename.Length * 3 + 1];
             return Module1.start_file_logging(Module1.String2CharPtr(filename, buffer));
         }
 

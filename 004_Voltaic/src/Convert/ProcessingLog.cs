@@ -42,11 +42,6 @@ namespace Voltaic.Convert
             stages[stages.Count - 1].result = result;
         }
 
-        public int getStageCount()
-        {
-            return stages.Count;
-        }
-
         public String getText()
         {
             StringBuilder text = new StringBuilder();
@@ -59,11 +54,6 @@ namespace Voltaic.Convert
                     text.Append("\t=> " + stages[i].result + "\n");
             }
             return text.ToString();
-        }
-
-        public override String ToString()
-        {
-            return getText();
         }
     }
 }

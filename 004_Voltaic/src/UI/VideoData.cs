@@ -1,6 +1,5 @@
 using System;
 using conversionDLL;
-using Voltaic.Convert;
 
 namespace Voltaic.UI
 {
