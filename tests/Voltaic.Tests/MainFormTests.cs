@@ -64,17 +64,21 @@ namespace Voltaic.Tests
         }
 
         [Fact]
-        public void AddListsEachClipOnceWithItsDurationThumbnailAndPreviewAndReportsABadFile()
+        public void AddListsEachClipOnceWithItsDurationThumbnailAndPreviewAndReportsBadFilesAndNames()
         {
-            string first = Clips.Mts("first", 2), second = Clips.Mov("second", 3), bad = Path.Combine(output, "bad.MTS");
+            string first = Clips.Mts("first", 2), second = Clips.Mov("second", 3), bad = Path.Combine(output, "bad.MTS"), unnamed = Path.Combine(output, "noextension");
             File.WriteAllText(bad, "not a movie");
+            File.Copy(first, unnamed);
             form.addFiles(new[] { first, second });
             using (Dialogs dialogs = new Dialogs())
             {
-                form.addFiles(new[] { first, bad });
+                form.addFiles(new[] { first, bad, unnamed });
                 Assert.Equal(2, form.fileConversionList.RowCount);
-                Assert.Contains(bad + ":\nError Details:", Assert.Single(dialogs.Shown));
+                string shown = Assert.Single(dialogs.Shown);
+                Assert.Contains(bad + ":\nError Details:", shown);
+                Assert.Contains(unnamed + ":\nInvalid File", shown);
             }
+            Assert.True(form.Visible);
             Assert.Equal("0:00:03", form.fileConversionList.Rows[1].Cells[VoltaicConstants.COL_DURATION].Value);
             form.fileConversionList.CurrentCell = form.fileConversionList.Rows[1].Cells[1];
             Assert.Equal(form.thumbnailBox.Size, form.thumbnailBox.BackgroundImage.Size);

@@ -31,7 +31,7 @@ namespace Voltaic.Tests
 
         [Theory]
         [InlineData("c:\\movies\\clip.MTS", "clip")]
-        [InlineData("/home/me/ab.mts", "ab")]
+        [InlineData("/home/me/a.mts", "a")]
         [InlineData("holiday.2008.M2TS", "holiday.2008")]
         public void ExtractFilenameDropsFolderAndExtension(string path, string expected)
         {
@@ -39,9 +39,9 @@ namespace Voltaic.Tests
         }
 
         [Theory]
-        [InlineData("c:\\movies\\a.mts")]
+        [InlineData("c:\\movies\\.mts")]
         [InlineData("/movies/noextension")]
-        public void ExtractFilenameRefusesShortOrExtensionlessNames(string path)
+        public void ExtractFilenameRefusesNamelessOrExtensionlessNames(string path)
         {
             Assert.Equal("Invalid File", Assert.Throws<Exception>(() => VoltaicUtils.extractFilename(path)).Message);
         }

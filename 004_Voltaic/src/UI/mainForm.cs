@@ -397,6 +397,8 @@ namespace Voltaic.UI
 					continue;
 				try
 				{
+					// Convert names the output after the file: a name it can't take is refused now.
+					VoltaicUtils.extractFilename(file);
 					if (!VoltaicUtils.isValidFile(file))
 					{
 						problems.Add(new ProblemType(file, "Larger than " + VoltaicConstants.DEMO_FILE_SIZE_IN_MB + " MB, the limit of the trial version", null));

@@ -93,9 +93,9 @@ namespace Voltaic.Util
 
 			// Next remove the extension
 			lastBackSlash = outfile.LastIndexOf('.');
-			// This throws when there is no dot or the last dot sits at index 0 or 1. For example,
-			// "ab.mts" gives "ab" but "a.mts" throws.
-			if(lastBackSlash > 1)
+			// This throws when there is no dot or the name starts with its last dot. For example,
+			// "a.mts" gives "a" but ".mts" throws.
+			if(lastBackSlash > 0)
 			{
 				outfile = outfile.Substring(0, lastBackSlash);
 			}
