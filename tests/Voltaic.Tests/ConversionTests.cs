@@ -118,6 +118,11 @@ namespace Voltaic.Tests
             Assert.Equal(1, progress.nstages);
             Assert.Contains("bit rate = 300k", converter.getLog().getText());
             Assert.Contains("FFMPEG", converter.getLog().getText());
+            // The rate and size given before the input are the output's; at 1440x1080 msmpeg4v2 stops
+            // at its coarsest quantiser, near 1.3 Mbit/s for 300k where the 24000k default gives 3.2.
+            Assert.Equal("1440,1080", Clips.Probe(progress.final_filename, "stream=width,height").Replace("\n", ","));
+            Assert.InRange(int.Parse(Clips.Probe(progress.final_filename, "stream=bit_rate")), 100000, 2000000);
+            Assert.Equal("wmav2", Clips.Probe(progress.final_filename, "stream=codec_name", "a:0"));
         }
 
         [Fact]
