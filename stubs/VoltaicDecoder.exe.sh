@@ -18,10 +18,13 @@ done
 if [[ "$out" == pipe/* ]]; then
     mkdir -p pipe
     [ -p "$out" ] || mkfifo "$out"
+    # Opened here, so that the reader sees the pipe end even when ffmpeg fails before writing.
+    exec 3>"$out"
+    out=pipe:3
 fi
 frames=$(ffprobe -v error -f h264 -count_packets -select_streams v:0 -show_entries stream=nb_read_packets -of csv=p=0 "$in")
 [ "${frames:-0}" -gt 0 ] 2>/dev/null || frames=1
 exec ffmpeg -nostdin -y -v error -nostats -f h264 -i "$in" -f rawvideo -pix_fmt yuv420p -progress pipe:1 "$out" \
-    > >(while IFS='=' read -r key value; do
+    > >(exec 3>&-; while IFS='=' read -r key value; do
             [ "$key" = frame ] && echo "Percentage = $(( value * 100 / frames > 100 ? 100 : value * 100 / frames ))"
         done)

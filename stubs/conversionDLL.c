@@ -13,6 +13,7 @@
 #include <fcntl.h>
 #include <poll.h>
 #include <pthread.h>
+#include <signal.h>
 #include <stdarg.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -79,6 +80,19 @@ _Static_assert(__builtin_offsetof(VDVideoInfo, file_size) == 16, "file size");
 _Static_assert(__builtin_offsetof(VDVideoInfo, codecs) == 40, "codecs");
 _Static_assert(sizeof(VDVideoInfo) == 4648, "details block");
 _Static_assert(sizeof(VideoReader) == 528, "reader");
+
+/* ---------------------------------------------------------------- the library's globals */
+
+/*
+ * The abort flag, set by Module1.doabort when the user stops, and the percentage of the running
+ * stage, read by the program's progress display. Module1 reads and writes both in place, at the
+ * addresses these give.
+ */
+volatile int g_received_sigterm;
+volatile double g_percentage = -1.0;
+
+volatile int *getReceivedSigtermAddress(void) { return &g_received_sigterm; }
+volatile double *getPercentageAddress(void) { return &g_percentage; }
 
 /* ---------------------------------------------------------------- log */
 
@@ -159,12 +173,23 @@ static int file_exists(const char *path)
     return stat(path, &st) == 0;
 }
 
+/* Sets the percentage from an "out_time_us=N" line of ffmpeg's -progress report. */
+static void progress_line(const char *line, double seconds)
+{
+    if (strncmp(line, "out_time_us=", 12) == 0 && isdigit((unsigned char)line[12])) {
+        double percentage = atoll(line + 12) / 10000.0 / seconds;
+        g_percentage = percentage > 100 ? 100 : percentage;
+    }
+}
+
 /*
  * Runs argv[0] from the PATH with no input. Its standard error goes to the log; its standard
- * output is returned in *output when asked for (free it), or goes to the log too. Returns the
- * exit status, or -1 when it could not run.
+ * output is returned in *output when asked for (free it), is read as ffmpeg's -progress report of
+ * an output of progress_seconds when that is above 0, or goes to the log too. An abortable run is
+ * killed once the abort flag is set. Returns the exit status, or -1 when it could not run or was
+ * killed.
  */
-static int run(char *const argv[], char **output)
+static int run(char *const argv[], char **output, int abortable, double progress_seconds)
 {
     int out_pipe[2], err_pipe[2];
     if (pipe(out_pipe) != 0)
@@ -192,12 +217,15 @@ static int run(char *const argv[], char **output)
         close(err_pipe[0]);
         return -1;
     }
-    char *text = NULL;
-    size_t len = 0;
+    char *text = NULL, line[256];
+    size_t len = 0, line_len = 0;
+    int killed = 0;
     struct pollfd fds[2] = { { out_pipe[0], POLLIN, 0 }, { err_pipe[0], POLLIN, 0 } };
     int open_fds = 2;
     while (open_fds > 0) {
-        if (poll(fds, 2, -1) < 0) {
+        if (abortable && g_received_sigterm && !killed)
+            killed = kill(pid, SIGKILL) == 0;
+        if (poll(fds, 2, abortable ? 100 : -1) < 0) {
             if (errno == EINTR)
                 continue;
             break;
@@ -216,6 +244,16 @@ static int run(char *const argv[], char **output)
                 memcpy(text + len, buffer, n);
                 len += n;
                 text[len] = 0;
+            } else if (i == 0 && progress_seconds > 0) {
+                for (ssize_t j = 0; j < n; j++) {
+                    if (buffer[j] != '\n' && line_len + 1 < sizeof line) {
+                        line[line_len++] = buffer[j];
+                    } else if (buffer[j] == '\n') {
+                        line[line_len] = 0;
+                        progress_line(line, progress_seconds);
+                        line_len = 0;
+                    }
+                }
             } else {
                 buffer[n] = 0;
                 internal_log(buffer);
@@ -227,7 +265,7 @@ static int run(char *const argv[], char **output)
         ;
     if (output)
         *output = text ? text : strdup("");
-    return WIFEXITED(status) ? WEXITSTATUS(status) : -1;
+    return WIFEXITED(status) && !killed ? WEXITSTATUS(status) : -1;
 }
 
 typedef struct {
@@ -256,13 +294,14 @@ static void ffmpeg_args(Args *a)
     arg(a, "error");
 }
 
-static int run_logged(Args *a)
+/* Runs ffmpeg, logged, and ends it when the user stops. */
+static int run_logged(Args *a, double progress_seconds)
 {
     internal_log("Running:");
     for (int i = 0; i < a->argc; i++)
         logf_(" %s", a->argv[i]);
     internal_log("\n");
-    return run(a->argv, NULL);
+    return run(a->argv, NULL, 1, progress_seconds);
 }
 
 /* ---------------------------------------------------------------- trial cut-off */
@@ -274,8 +313,11 @@ void setDemoCutoff(unsigned ms)
     cutoff_ms = ms;
 }
 
-/* Bounds an output at the cut-off: the -t of the trial, or of the trim when that is shorter. */
-static void duration_limit(Args *a, double seconds)
+/*
+ * Bounds an output at the cut-off: the -t of the trial, or of the trim when that is shorter.
+ * Returns that bound, or 0 when there is none.
+ */
+static double duration_limit(Args *a, double seconds)
 {
     if (cutoff_ms && (seconds <= 0 || seconds > cutoff_ms / 1000.0))
         seconds = cutoff_ms / 1000.0;
@@ -283,6 +325,7 @@ static void duration_limit(Args *a, double seconds)
         arg(a, "-t");
         arg(a, "%.3f", seconds);
     }
+    return seconds > 0 ? seconds : 0;
 }
 
 /* Joins the finished output and the new part into the output (stream copy). */
@@ -318,7 +361,7 @@ static int append_part(const char *out, const char *part, const char *format)
     arg(&a, "-f");
     arg(&a, "%s", format);
     arg(&a, "%s", joined);
-    int result = run_logged(&a);
+    int result = run_logged(&a, 0);
     unlink(list);
     unlink(part);
     if (result == 0)
@@ -409,7 +452,7 @@ static char *probe_file(const char *file)
 {
     char *const argv[] = { "ffprobe", "-v", "error", "-of", "flat=s=_", "-show_format", "-show_streams", (char *)file, NULL };
     char *output = NULL;
-    if (run(argv, &output) != 0) {
+    if (run(argv, &output, 0, 0) != 0) {
         free(output);
         return NULL;
     }
@@ -541,7 +584,11 @@ void MovieDescToVideoInfo(VDMovieDesc *desc, VDVideoInfo *info)
     memcpy(info, &desc->info, sizeof *info);
 }
 
-/* Writes the elementary video (H.264) to video and the first audio stream to audio. */
+/*
+ * Writes the elementary video (H.264) to video and the first audio stream to audio. The trim's
+ * start is sought by decoding from the clip's start (a seek in the input may land on a later key
+ * frame), and a trimmed video is encoded anew, so that it starts there even where no key frame is.
+ */
 void VideoReaderSplitTrimmed(VideoReader *reader, const char *video, const char *audio, VDTrimDetails *trim)
 {
     char video_path[1024], audio_path[1024];
@@ -550,18 +597,24 @@ void VideoReaderSplitTrimmed(VideoReader *reader, const char *video, const char 
     for (int pass = 0; pass < 2; pass++) {
         Args a;
         ffmpeg_args(&a);
+        arg(&a, "-i");
+        arg(&a, "%s", reader->files[0]);
         if (trim) {
             arg(&a, "-ss");
             arg(&a, "%.3f", trim->startMs / 1000.0);
         }
-        arg(&a, "-i");
-        arg(&a, "%s", reader->files[0]);
         duration_limit(&a, trim ? (trim->endMs - trim->startMs) / 1000.0 : 0);
         arg(&a, "-map");
         arg(&a, pass == 0 ? "0:v:0" : "0:a:0");
         if (pass == 0) {
             arg(&a, "-c:v");
-            arg(&a, "copy");
+            arg(&a, trim ? "libx264" : "copy");
+            if (trim) {
+                arg(&a, "-preset");
+                arg(&a, "veryfast");
+                arg(&a, "-crf");
+                arg(&a, "12");
+            }
             arg(&a, "-f");
             arg(&a, "h264");
             arg(&a, "%s", video_path);
@@ -573,7 +626,7 @@ void VideoReaderSplitTrimmed(VideoReader *reader, const char *video, const char 
             arg(&a, wav ? "wav" : "ac3");
             arg(&a, "%s", audio_path);
         }
-        if (run_logged(&a) != 0 && pass == 1)
+        if (run_logged(&a, 0) != 0 && pass == 1)
             unlink(audio_path);
     }
 }
@@ -594,7 +647,7 @@ int createThumbnail(const char *in, const char *out, int width, int height)
     arg(&a, "-vf");
     arg(&a, "scale=%d:%d", width, height);
     arg(&a, "%s", out_path);
-    return run_logged(&a) == 0 ? 0 : -1;
+    return run_logged(&a, 0) == 0 ? 0 : -1;
 }
 
 /* ---------------------------------------------------------------- ASF muxer */
@@ -771,7 +824,7 @@ int dllAsfConvert(int h, const char *yuv, const char *wav, VDVideoInfo *info, co
     arg(&a, "-f");
     arg(&a, "asf");
     arg(&a, "%s", target);
-    if (run_logged(&a) != 0)
+    if (run_logged(&a, 0) != 0)
         return -1;
     return append ? append_part(out_path, target, "asf") : 0;
 }
@@ -810,7 +863,10 @@ void freeVideoConverter(void *converter)
     free(converter);
 }
 
-/* Encodes the clip (or its trimmed part) to H.264 with AC-3 audio in a Blu-ray transport stream. */
+/*
+ * Encodes the clip (or its trimmed part) to H.264 with AC-3 audio in a Blu-ray transport stream,
+ * setting the percentage as it goes.
+ */
 int encode_to_avchd(void *converter)
 {
     VideoConverter *c = converter;
@@ -820,20 +876,25 @@ int encode_to_avchd(void *converter)
     snprintf(target, sizeof target, append ? "%s.part" : "%s", c->out);
     Args a;
     ffmpeg_args(&a);
+    arg(&a, "-i");
+    arg(&a, "%s", c->in);
     if (trimmed) {
         arg(&a, "-ss");
         arg(&a, "%.3f", c->trim.startMs / 1000.0);
     }
-    arg(&a, "-i");
-    arg(&a, "%s", c->in);
-    duration_limit(&a, trimmed ? (c->trim.endMs - c->trim.startMs) / 1000.0 : 0);
+    double seconds = duration_limit(&a, trimmed ? (c->trim.endMs - c->trim.startMs) / 1000.0 : 0);
+    if (seconds <= 0) {
+        char *probe = probe_file(c->in), value[64];
+        seconds = probe ? atof(probe_value(probe, "format_duration", value, sizeof value)) : 0;
+        free(probe);
+    }
     const char *options[] = { "-map", "0:v:0", "-map", "0:a:0?", "-c:v", "libx264", "-preset", "veryfast", "-profile:v", "high",
                               "-level", "4.1", "-pix_fmt", "yuv420p", "-b:v", "15M", "-maxrate", "24M", "-bufsize", "9M",
-                              "-c:a", "ac3", "-b:a", "256k", "-mpegts_m2ts_mode", "1", "-f", "mpegts", NULL };
+                              "-c:a", "ac3", "-b:a", "256k", "-mpegts_m2ts_mode", "1", "-f", "mpegts", "-progress", "pipe:1", NULL };
     for (int i = 0; options[i]; i++)
         arg(&a, "%s", options[i]);
     arg(&a, "%s", target);
-    if (run_logged(&a) != 0)
+    if (run_logged(&a, seconds) != 0)
         return -1;
     return append ? append_part(c->out, target, "mpegts") : 0;
 }

@@ -17,14 +17,26 @@ internal enum __enative_startup_state
 /// </summary>
 internal partial class Module1
 {
-    internal static double g_percentage = -1.0;
+    /// <summary>
+    /// The percentage of the running stage and the abort flag are the native half's own globals:
+    /// it sets the first as it encodes and ends its work once the second is set.
+    /// </summary>
+    internal unsafe static ref double g_percentage => ref *getPercentageAddress();
     internal static int g_pulldown_pattern;
-    internal static int g_received_sigterm;
+    internal unsafe static ref int g_received_sigterm => ref *getReceivedSigtermAddress();
     internal static int g_jm_max_frames = -1;
     internal static int g_default_filesize;
     internal static int hGlobalPipe;
     internal static bool rq;
     internal static bool wb;
+
+    [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    private unsafe static extern double* getPercentageAddress();
+
+    [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    private unsafe static extern int* getReceivedSigtermAddress();
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
@@ -68,6 +80,7 @@ internal partial class Module1
     internal static void _conversionCleanup()
     {
         hGlobalPipe = 0;
+        g_received_sigterm = 0;
     }
 
     // C++ runtime start-up and shutdown state.

@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using conversionDLL;
 using Voltaic.Convert;
@@ -141,13 +144,21 @@ namespace Voltaic.Tests
             Assert.Single(Directory.GetFiles(output, "*.wmv"));
         }
 
-        [Fact]
-        public void TrimKeepsOnlyThatPart()
+        [Theory]
+        [InlineData(0, ".wmv")]
+        [InlineData(4, ".m2ts")]
+        public void TrimKeepsOnlyThatPartWhereverTheKeyFramesAre(int format, string extension)
         {
             TrimPoints trim = new TrimPoints();
-            trim.startMs = 1000;
-            trim.endMs = 3000;
-            Assert.InRange(duration(completed(convert(Clips.Mts("trim", 6), 0, trim), ".wmv")), 1.8, 2.3);
+            trim.startMs = 2000;
+            trim.endMs = 5000;
+            string clip = Clips.Make("sparse.MTS", 14, "-c:v libx264 -preset ultrafast -pix_fmt yuv420p -c:a ac3 -f mpegts");
+            ConvProgress progress = completed(convert(clip, format, trim), extension);
+            Assert.InRange(duration(progress), 2.8, 3.3);
+            // testsrc draws the time: the first frame is the clip's frame at 2 s, not the next key frame's.
+            string psnr = Clips.Run("ffmpeg", "-v error -i \"" + progress.final_filename.Replace('\\', '/') + "\" -i \"" + clip +
+                "\" -filter_complex \"[0:v]setpts=PTS-STARTPTS[b];[1:v]select=eq(n\\,50),setpts=PTS-STARTPTS[a];[b][a]psnr=stats_file=-\" -frames:v 1 -f null -");
+            Assert.True(double.Parse(Regex.Match(psnr, "psnr_avg:([0-9.]+)").Groups[1].Value, CultureInfo.InvariantCulture) > 35, psnr);
         }
 
         [Fact]
@@ -158,9 +169,9 @@ namespace Voltaic.Tests
         }
 
         [Fact]
-        public void StopEndsARunningConversionAsStopped()
+        public void StopEndsARunningAvchdEncodeAsStopped()
         {
-            Settings.Default.outputFormat = 1;
+            Settings.Default.outputFormat = 4;
             Converter converter = start(new Converter(false), Clips.Make("stop.MTS", 90, "-c:v libx264 -preset ultrafast -pix_fmt yuv420p -c:a ac3 -f mpegts"));
             Thread worker = new Thread(converter.runConvert);
             worker.Start();
@@ -169,11 +180,13 @@ namespace Voltaic.Tests
             {
                 Thread.Sleep(200);
                 progress = converter.checkProgress();
-            } while (worker.IsAlive && !(progress.stage == 3 && progress.percentage > 0));
+            } while (worker.IsAlive && !(progress.percentage > 0));
             Assert.Equal(ConvStatus.INPROGRESS, progress.status);
             converter.stop();
-            Assert.True(worker.Join(30000));
+            Assert.True(worker.Join(3000));
             Assert.Equal(ConvStatus.USERSTOPPED, converter.checkProgress().status);
+            Assert.Empty(Process.GetProcessesByName("ffmpeg"));
+            Assert.InRange(double.Parse(Clips.Probe(Path.Combine(output, "stop.m2ts"), "format=duration"), System.Globalization.CultureInfo.InvariantCulture), 0, 80);
         }
 
         [Fact]
