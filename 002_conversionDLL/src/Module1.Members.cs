@@ -25,7 +25,7 @@ internal partial class Module1
     internal static int g_pulldown_pattern;
     internal unsafe static ref int g_received_sigterm => ref *getReceivedSigtermAddress();
     internal static int g_jm_max_frames = -1;
-    internal static int g_default_filesize;
+    internal static long g_default_filesize;
     internal static int hGlobalPipe;
     internal static bool rq;
     internal static bool wb;

@@ -723,7 +723,7 @@ internal partial class Module1
         g_percentage = -1.0;
     }
 
-    internal static void _setFileSize(int nSize)
+    internal static void _setFileSize(long nSize)
     {
         g_default_filesize = nSize;
     }
@@ -1115,7 +1115,7 @@ internal partial class Module1
     internal unsafe static sbyte* String2CharPtr(string s, sbyte* buffer)
     {
         // Copies the ANSI form of s, including its terminating zero, into buffer. The caller must
-        // supply at least the string length plus 1 bytes, because no bound is checked.
+        // supply at least three bytes a character plus 1, because no bound is checked.
         sbyte* ansi = (sbyte*)((void*)Marshal.StringToHGlobalAnsi(s));
         sbyte* source;
         sbyte* start = source = ansi;
@@ -1678,12 +1678,11 @@ internal partial class Module1
                         catch (OutOfMemoryException)
                         {
                             // If the large growth fails, a second attempt asks for only two extra
-                            // slots (8 bytes). The capacity is still raised by 4, so the recorded
-                            // size runs ahead of the actual buffer.
+                            // slots (8 bytes), and the capacity is raised by the same two.
                             IntPtr grown = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)(*__pexit_list_size * 4u + 8u)));
                             end = (delegate*<void>*)((byte*)grown.ToPointer() + ((byte*)end - (byte*)begin));
                             begin = (delegate*<void>*)grown.ToPointer();
-                            *__pexit_list_size = *__pexit_list_size + 4u;
+                            *__pexit_list_size = *__pexit_list_size + 2u;
                         }
                     }
                     *end = func;

@@ -119,7 +119,7 @@ namespace conversionDLL
         public unsafe void setAppending([MarshalAs(UnmanagedType.U1)]bool bAppending)
             => Module1.setConverterAppending(vid, bAppending);
 
-        public unsafe void convert()
+        public unsafe int convert()
             => Module1.encode_to_avchd(vid);
     }
 
@@ -174,7 +174,7 @@ namespace conversionDLL
             => Module1._setMaxFramesToProcess(nMax);
         
         public static void setFileSize(long nSize)
-            => Module1._setFileSize((int)nSize);
+            => Module1._setFileSize(nSize);
 
         /// <summary>
         /// Reads a clip into a newly allocated details block, freed with freeFormatContext. Zero
@@ -303,9 +303,9 @@ namespace conversionDLL
     {
         public static void log(string txt) 
         {
-            // The buffer holds txt.Length bytes plus one for the terminator; the loop copies up to
-            // and including the null byte.
-            var ptr = (sbyte*)Module1.adv((uint)(txt.Length + 1));
+            // The buffer holds three bytes a character (the most an ANSI or UTF-8 form takes) plus
+            // one for the terminator; the loop copies up to and including the null byte.
+            var ptr = (sbyte*)Module1.adv((uint)(txt.Length * 3 + 1));
             var p = (sbyte*)Marshal.StringToHGlobalAnsi(txt).ToPointer();
             for (var s = p; ; s++)
             {
