@@ -401,7 +401,7 @@ namespace Voltaic.Convert
             String basename = outname;
             bool bDeleteAVIOnError = false;
             bool bDeleteWMVOnError = false;
-            // This context is not freed anywhere in this method, unlike in convertASF.
+            // Freed in the finally block below, as in convertASF.
             nint context = ffmpeg.getFormatContext(filename, nSeqSize);
 
             finalFormat = Settings.Default.outputFormat;
@@ -660,6 +660,8 @@ namespace Voltaic.Convert
                     if (deinterlace)
                         ff1.SetOption("deinterlace", "");
 
+                    // A failed or stopped encode leaves a partial file, deleted in the finally block.
+                    bDeleteAVIOnError = true;
                     ff1.Execute(outfile);
 
                     lock (this)
@@ -680,8 +682,11 @@ namespace Voltaic.Convert
                     
                 if (finalFormat != FORMAT_ASF)
                 {
-                    progress.status = ConvStatus.COMPLETED;
-                    progress.final_filename = outfile;
+                    lock (this)
+                    {
+                        progress.status = ConvStatus.COMPLETED;
+                        progress.final_filename = outfile;
+                    }
                     bDeleteAVIOnError = false;
                 }
                 else
@@ -751,12 +756,14 @@ namespace Voltaic.Convert
                         Delete(files.audio_orig_file);
                         Delete(files.mpv_file);
                         if (bDeleteAVIOnError)
-                            Delete(files.avi_file);
+                            Delete(outfile);
                     }
                     catch (Exception e1)
                     {
                     }
                 }
+				// now release the context
+				ffmpeg.freeFormatContext(context);
 			}
 		}
 		
@@ -838,10 +845,9 @@ namespace Voltaic.Convert
             aspect = readSetting("aspect", aspect);
             String blah = System.Convert.ToString(deinterlace);
             String def = readSetting("deinterlace", blah);
-            // The comparison is case-sensitive and "True" is required. Boolean.ToString gives
-            // "True", so the default round-trips, while the later flags below expect lowercase
-            // "true".
-            deinterlace = "True".Equals(def);
+            // The comparison ignores case, so "true" works as for the flags below, and the default
+            // from Boolean.ToString ("True") round-trips.
+            deinterlace = "True".Equals(def, StringComparison.OrdinalIgnoreCase);
             audio_bitrate = readSetting("audio_bitrate", audio_bitrate);
             audio_channels = readSetting("audio_channels", audio_channels);
             atag = readSetting("atag", atag);
@@ -953,6 +959,12 @@ namespace Voltaic.Convert
 			} catch (Exception e) {
 				lock (this)
 				{
+					if (bStopping)
+					{
+						log.endStage("User Aborted");
+						progress.status = ConvStatus.USERSTOPPED;
+						return;
+					}
 					progress.status = ConvStatus.ERROR;
 					progress.details = e.Message;
 					log.endStage(e.Message);
@@ -1205,6 +1217,8 @@ namespace Voltaic.Convert
                 lock (this)
                 {
                     processor = Processor.ASFMUXER;
+                    // Split, audio, decode, encode and mux: five stages on this path.
+                    progress.nstages = 5;
                     log.startStage("Transport Stream Demultiplexer");
                     log.log(FileDetails.renderDetails(details));
                 }
@@ -1579,8 +1593,14 @@ namespace Voltaic.Convert
                     }
                     // Appending applies only after the first clip of a join.
                     NativeAVCHD.setAppending(bJoin && (nConversionCount>1));
-                    NativeAVCHD.convert();
-                    NativeAVCHD.cleanup();
+                    try
+                    {
+                        NativeAVCHD.convert();
+                    }
+                    finally
+                    {
+                        NativeAVCHD.cleanup();
+                    }
                     lock (this)
                     {
                         if (bStopping)

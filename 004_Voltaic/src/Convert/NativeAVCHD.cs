@@ -4,7 +4,8 @@ using conversionDLL;
 namespace Voltaic.Convert
 {
     /// <summary>
-    /// Static wrapper over the library's native AVCHD converter, one conversion at a time.
+    /// Static wrapper over the library's native AVCHD converter, one conversion at a time. A
+    /// negative result of the conversion throws, as xport does for the splitter.
     /// </summary>
     class NativeAVCHD
     {
@@ -27,7 +28,10 @@ namespace Voltaic.Convert
 
         public static void convert()
         {
-            converter.convert();
+            if (converter.convert() < 0)
+            {
+                throw new Exception("Unable to perform AVCHD conversion");
+            }
         }
 
         public static void cleanup()

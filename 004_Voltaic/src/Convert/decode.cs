@@ -27,16 +27,28 @@ namespace Voltaic.Convert
             return;
         }
 
+        /// <summary>
+        /// Errors from Kill are swallowed, as in ffmpeg.doabort, because the decoder may have
+        /// exited, or its handle been cleared, since the check.
+        /// </summary>
         public static void doabort()
         {
             if (currentProcess != null)
-                currentProcess.Kill();
+            {
+                try
+                {
+                    currentProcess.Kill();
+                }
+                catch (Exception)
+                {
+                }
+            }
         }
 
         /// <summary>
-        /// Returns 0 once the process is started and the monitor thread is running. The decode
-        /// itself has not finished at that point, because the monitor thread keeps reading output
-        /// after this method returns.
+        /// Returns 0 once the process is started and the monitor thread is running, or -1 when the
+        /// decoder has already failed by then. The decode itself has not finished at that point,
+        /// because the monitor thread keeps reading output after this method returns.
         /// </summary>
         static int ldecode(string infile, string outfile, bool bDelayRun)
         {
@@ -70,6 +82,10 @@ namespace Voltaic.Convert
             // caller moves on.
             System.Threading.Thread.Sleep(5000);
 
+            if (pdecoder.HasExited && pdecoder.ExitCode != 0)
+            {
+                return -1;
+            }
             return 0;
         }
 
@@ -83,7 +99,9 @@ namespace Voltaic.Convert
             StreamReader sOut = currentProcess.StandardOutput;
             String info = "";
 
-            while (!currentProcess.HasExited)
+            // The output is read at least once, so that a decoder that has already exited still
+            // has its lines read.
+            do
             {
                 while (!sOut.EndOfStream)
                 {
@@ -91,9 +109,9 @@ namespace Voltaic.Convert
                     if (info.StartsWith("Percentage ="))
                     {
                         // Index 13 skips "Percentage =" and the space after it. For "Percentage =
-                        // 42.5" the parsed value is 42.5. The parse uses the current culture, and
-                        // a malformed number throws on this thread.
-                        double percent = System.Convert.ToDouble(info.Substring(13));
+                        // 42.5" the parsed value is 42.5 in any culture, as the decoder writes a
+                        // point; a malformed number throws on this thread.
+                        double percent = System.Convert.ToDouble(info.Substring(13), System.Globalization.CultureInfo.InvariantCulture);
                         ffmpeg.setPercentage(percent);
                     }
                     else
@@ -101,7 +119,7 @@ namespace Voltaic.Convert
                         Logger.log(info);
                     }
                 }
-            }
+            } while (!currentProcess.HasExited);
 
             Logger.log("ldecode: Finished Process\n");
             currentProcess = null;

@@ -434,6 +434,13 @@ namespace Voltaic.Convert
                 }
             }
             currentProcess = null;
+            // A non-zero exit code is a failed or stopped encode, which the caller reports.
+            int exitCode = process.ExitCode;
+            process.Close();
+            if (exitCode != 0)
+            {
+                throw new Exception("ffmpeg stopped with exit code " + exitCode);
+            }
         }
 
         /// <summary>Check for a file sequence</summary>

@@ -219,10 +219,12 @@ namespace Voltaic.UI
 		{
 			// Make sure the name is valid
 			if( (nameTextBox.Text.Length <= 0) ||
-				(nameTextBox.Text.IndexOfAny(new char[]{'\\', '/', ':', '*', '?', '<', '>', '|'}) >= 0) )
+				(nameTextBox.Text.IndexOfAny(new char[]{'\\', '/', ':', '*', '?', '"', '<', '>', '|'}) >= 0) ||
+				(nameTextBox.Text.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0) )
 			{
-				// For an empty name or one holding \ / : * ? < > |, the text reverts to the name
-				// given to setData, the warning shows and the form stays open.
+				// For an empty name, one holding \ / : * ? " < > |, or one the system refuses
+				// (control characters on Windows), the text reverts to the name given to setData,
+				// the warning shows and the form stays open.
 				nameTextBox.Text = originalName;
 				validFileNameLabel.Visible = true;
 			}

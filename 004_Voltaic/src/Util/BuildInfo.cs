@@ -29,7 +29,7 @@ namespace Voltaic.Util {
             Version version = getVersionInfo();
 
             String output;
-            output = version.Major + "." + version.MajorRevision + "." + version.Minor + "." + version.MinorRevision;
+            output = version.Major + "." + version.Minor + "." + version.Build + "." + version.Revision;
             return output;
         }
 
@@ -39,7 +39,7 @@ namespace Voltaic.Util {
         public static String getFullVersionString() {
             Version version = getVersionInfo();
 
-            return version.Major + "." + version.MajorRevision + "." + version.Minor + "." + version.MinorRevision + " (Build " + version.Build + ")";
+            return version.Major + "." + version.Minor + "." + version.Build + "." + version.Revision + " (Build " + version.Build + ")";
         }
 
         public static String getBuildLabel() {

@@ -160,6 +160,13 @@ namespace Voltaic.Util
             {
                 procs = procs + "Exception: "  + ex.Message;
             }
+            finally
+            {
+                if (queryCollection != null)
+                    queryCollection.Dispose();
+                if (searcher != null)
+                    searcher.Dispose();
+            }
             return procs;
         }
         /// <summary>

@@ -162,7 +162,7 @@ namespace Voltaic.Util
 			// Use binary kb (realistically it is right now)
 			if(bytes < lnMEGA)
 			{
-				size = (bytes / lnKILO);
+				size = (bytes / 1024.0);
 				suffix = "kb";
 			}
 			else if(bytes < lnGIGA)
