@@ -86,7 +86,8 @@ namespace Voltaic.Tests
         [Fact]
         public void AviIsDecodedThroughThePipeAndEncodedByFfmpeg()
         {
-            ConvProgress progress = completed(convert(Clips.Mts("avi", 3), 1), ".avi");
+            // A name beyond ASCII takes more bytes than characters in the library's log.
+            ConvProgress progress = completed(convert(Clips.Mts("avi Grüße aus Köln – 日本語のビデオ", 3), 1), ".avi");
             Assert.Equal("msmpeg4v2", Clips.Probe(progress.final_filename, "stream=codec_name"));
             Assert.Equal("wmav2", Clips.Probe(progress.final_filename, "stream=codec_name", "a:0"));
             Assert.InRange(duration(progress), 2.8, 3.3);
@@ -196,6 +197,40 @@ namespace Voltaic.Tests
             ConvProgress progress = convert(Clips.Mts("notemp", 1), 1);
             Assert.Equal(ConvStatus.ERROR, progress.status);
             Assert.StartsWith("The temporary directory '" + Settings.Default.tempDirectoryLocation + "' does not exist", progress.details);
+        }
+
+        [Fact]
+        public void TheDecoderReadsItsPercentageInAnyCultureAndReportsItsFailure()
+        {
+            string mpv = Clips.Make("decode.mpv", 2, "-an -c:v libx264 -preset ultrafast -pix_fmt yuv420p -f h264");
+            string yuv = Path.Combine(output, "decode.yuv");
+            CultureInfo culture = CultureInfo.DefaultThreadCurrentCulture;
+            try
+            {
+                CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+                decode.decodeMPV(mpv, yuv, false);
+                Assert.Equal(100.0, ffmpeg.getPercentage());
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = culture;
+            }
+            Assert.Equal("Error decoding MPV File", Assert.Throws<Exception>(() => decode.decodeMPV(Path.Combine(output, "missing.mpv"), yuv, false)).Message);
+        }
+
+        [Fact]
+        public void AFailedEncodeIsAnErrorNotACompletion()
+        {
+            File.WriteAllText("Voltaic.ini", "[Voltaic]\r\nvcodec=nosuchcodec\r\n");
+            Assert.Equal(ConvStatus.ERROR, convert(Clips.Mts("badcodec", 1), 1).status);
+            File.Delete("Voltaic.ini");
+
+            Settings.Default.outputFormat = 4;
+            string clip = Clips.Mts("gone", 1);
+            Converter converter = start(new Converter(false), clip);
+            File.Delete(clip);
+            converter.runConvert();
+            Assert.Equal(ConvStatus.ERROR, converter.checkProgress().status);
         }
 
         [Fact]

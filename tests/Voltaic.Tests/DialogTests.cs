@@ -102,7 +102,7 @@ namespace Voltaic.Tests
             {
                 string about = form.getAboutText();
                 Assert.Contains(BuildInfo.getProductName(), about);
-                Assert.Contains("Version " + BuildInfo.getFullVersionString(), about);
+                Assert.Contains("Version 2.5.100.0 (Build 100)", about);
                 Assert.Contains("Release", about);
                 Assert.Contains("http://daldebex.example/voltaichd?affiliate_id=1", about);
             }
