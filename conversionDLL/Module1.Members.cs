@@ -2,7 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
-using c;
+using CrtImplementationDetails;
 
 internal enum __enative_startup_state
 {
@@ -27,8 +27,8 @@ internal partial class Module1
     internal static int g_jm_max_frames = -1;
     internal static long g_default_filesize;
     internal static int hGlobalPipe;
-    internal static bool rq;
-    internal static bool wb;
+    internal static bool g_ffmpeg_registered;
+    internal static bool g_logging_enabled;
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
@@ -41,7 +41,7 @@ internal partial class Module1
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal unsafe static extern int createThumbnail(sbyte* p0, sbyte* p1, int p2, int p3);
+    internal unsafe static extern int createThumbnail(sbyte* infile, sbyte* outfile, int width, int height);
 
     /// <summary>
     /// Splits a clip into its elementary video and its audio; trim points to a VDTrimDetails, or
@@ -60,19 +60,19 @@ internal partial class Module1
     }
 
     /// <summary>Duration in milliseconds, at offset 4 of the details block.</summary>
-    internal unsafe static int adg(VDVideoInfo* info)
+    internal unsafe static int GetVideoInfoDuration(VDVideoInfo* info)
     {
         return *(int*)((byte*)info + 4);
     }
 
     /// <summary>Bit rate, at offset 8 of the details block.</summary>
-    internal unsafe static int adh(VDVideoInfo* info)
+    internal unsafe static int GetVideoInfoBitRate(VDVideoInfo* info)
     {
         return *(int*)((byte*)info + 8);
     }
 
     /// <summary>Allocates a native buffer, freed with delete.</summary>
-    internal unsafe static void* adv(uint size)
+    internal unsafe static void* AllocateBuffer(uint size)
     {
         return @new(size);
     }
@@ -84,64 +84,64 @@ internal partial class Module1
     }
 
     // C++ runtime start-up and shutdown state.
-    internal static bool vh;
-    internal static bool vi;
-    internal static bool vj;
-    internal static bool vs;
-    internal static int vk;
-    internal static uint vw;
-    internal unsafe static delegate*<void>* vx;
-    internal unsafe static delegate*<void>* vy;
+    internal static bool defaultDomainInitializedPerProcess;
+    internal static bool defaultDomainEntered;
+    internal static bool defaultDomainInitializedNative;
+    internal static bool defaultDomainInitializedNativeFromCctor;
+    internal static int allDomainsCount;
+    internal static uint __exit_list_size;
+    internal unsafe static delegate*<void>* __onexitbegin_m;
+    internal unsafe static delegate*<void>* __onexitend_m;
     internal static uint __native_dllmain_reason = uint.MaxValue;
     internal static uint __native_vcclrit_reason = uint.MaxValue;
     internal static __enative_startup_state __native_startup_state;
 
-    /// <summary>Whether this module has per-appdomain initialization.</summary>
-    internal static bool abg()
+    /// <summary>Whether this module has per-process initialization.</summary>
+    internal static bool HasPerProcess()
     {
         return true;
     }
 
-    /// <summary>Whether this module has per-process (native) initialization.</summary>
-    internal static bool abh()
+    /// <summary>Whether this module has native initialization.</summary>
+    internal static bool HasNative()
     {
         return true;
     }
 
-    internal unsafe static void aby(LanguageSupport* self)
+    internal unsafe static void RunInitializers(LanguageSupport* self)
     {
-        if (abh() && !vj)
+        if (HasNative() && !defaultDomainInitializedNative)
         {
             InitializeDefaultAppDomain(self);
         }
         InitializeUninitializer(self);
-        vh = true;
-        vi = true;
+        defaultDomainInitializedPerProcess = true;
+        defaultDomainEntered = true;
     }
 
-    internal static void abk()
+    internal static void InitializeNative()
     {
         __native_startup_state = __enative_startup_state.__initialized;
-        vs = true;
-        vj = true;
+        defaultDomainInitializedNativeFromCctor = true;
+        defaultDomainInitializedNative = true;
     }
 
-    internal unsafe static void acb()
+    internal unsafe static void UninitializeDefaultDomain()
     {
         UninitializeDefaultDomainCallback(null);
     }
 
-    internal unsafe static void aco(object value)
+    internal unsafe static void StoreLockObject(object value)
     {
         lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
     }
 
-    internal unsafe static object acp()
+    internal unsafe static object GetLockObject()
     {
         return lockHandle == null ? null : GCHandle.FromIntPtr(new IntPtr(lockHandle)).Target;
     }
 
-    internal unsafe static void acq()
+    internal unsafe static void FreeLockObject()
     {
         if (lockHandle != null)
         {
@@ -159,7 +159,7 @@ internal partial class Module1
     /// <summary>Runs the process exit list, last registered first, then frees it.</summary>
     internal unsafe static void _exit_callback()
     {
-        RunExitList(ref vx, ref vy);
+        RunExitList(ref __onexitbegin_m, ref __onexitend_m);
     }
 
     private unsafe static void RunExitList(ref delegate*<void>* encodedBegin, ref delegate*<void>* encodedEnd)
@@ -183,13 +183,13 @@ internal partial class Module1
     }
 
     /// <summary>Destroys a map: every node below the root.</summary>
-    internal unsafe static void yc(std.da* self)
+    internal unsafe static void TreeEraseAll(std._Tree* self)
     {
         TreeErase(self, *TreeRoot(self));
     }
 
     /// <summary>Assigns _Count characters of _Right from _Roff to the wide string self.</summary>
-    internal unsafe static std.cb* yi(std.cb* self, std.cb* _Right, uint _Roff, uint _Count)
+    internal unsafe static std.wstring* WideStringAssign(std.wstring* self, std.wstring* _Right, uint _Roff, uint _Count)
     {
         uint size = WideStringSize(_Right) - _Roff;
         if (_Count < size)
@@ -209,21 +209,21 @@ internal partial class Module1
     }
 
     /// <summary>Allocates _Count map nodes of 48 bytes.</summary>
-    internal unsafe static void* aao(uint _Count, int __unnamed001)
+    internal unsafe static void* AllocateNodes(uint _Count, int __unnamed001)
     {
         return @new(_Count * 48u);
     }
 
     /// <summary>Allocates _Count wide characters.</summary>
-    internal unsafe static void* aap(uint _Count, int __unnamed001)
+    internal unsafe static void* AllocateWideChars(uint _Count, int __unnamed001)
     {
         return @new(_Count * 2u);
     }
 
     /// <summary>Moves a map iterator to the next node in key order.</summary>
-    internal unsafe static void aaj(std.dt* self)
+    internal unsafe static void IteratorAdvance(std._Tree_unchecked_const_iterator* self)
     {
-        std.ds._Node* node = IteratorNode(self);
+        std._Tree_nod._Node* node = IteratorNode(self);
         if (*NodeIsNil(node) != 0)
         {
             return;
@@ -238,7 +238,7 @@ internal partial class Module1
         }
         else
         {
-            std.ds._Node* parent;
+            std._Tree_nod._Node* parent;
             while (*NodeIsNil(parent = *NodeParent(node)) == 0 && node == *NodeRight(parent))
             {
                 node = parent;

@@ -6,7 +6,7 @@ using System.Security;
 using System.Reflection;
 using System.Diagnostics;
 using System.Threading;
-using c;
+using CrtImplementationDetails;
 
 internal partial class Module1
 {
@@ -81,30 +81,30 @@ internal partial class Module1
     [DllImport("KERNEL32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern int CloseHandle(void* p0);
+    internal unsafe static extern int CloseHandle(void* hObject);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern int GetVideoInfoWidth(VDVideoInfo* p0);
+    internal unsafe static extern int GetVideoInfoWidth(VDVideoInfo* info);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal unsafe static extern int GetVideoInfoHeight(VDVideoInfo* p0);
-
-    [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void MovieDescToVideoInfo(VDMovieDesc* p0, VDVideoInfo* p1);
-
-    [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
-    [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal unsafe static extern void VideoReaderGetMovieDesc(VideoReader* p0, VDMovieDesc* p1);
+    internal unsafe static extern int GetVideoInfoHeight(VDVideoInfo* info);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern VDMovieDesc* MovieDescCtor(VDMovieDesc* p0);
+    internal unsafe static extern void MovieDescToVideoInfo(VDMovieDesc* desc, VDVideoInfo* info);
+
+    [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    internal unsafe static extern void VideoReaderGetMovieDesc(VideoReader* reader, VDMovieDesc* desc);
+
+    [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal unsafe static extern VDMovieDesc* MovieDescCtor(VDMovieDesc* desc);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -121,12 +121,12 @@ internal partial class Module1
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void VideoReaderSplitTrimmed(VideoReader* p0, sbyte* p1, sbyte* p2, VDTrimDetails* p3);
+    internal unsafe static extern void VideoReaderSplitTrimmed(VideoReader* reader, sbyte* videofilename, sbyte* audiofilename, VDTrimDetails* trim);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern VideoReader* VideoReaderCtor(VideoReader* p0, sbyte* p1, int p2, VDLogger* p3);
+    internal unsafe static extern VideoReader* VideoReaderCtor(VideoReader* reader, sbyte* file_name, int nSeqSize, VDLogger* logger);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -145,7 +145,7 @@ internal partial class Module1
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern int strncmp(sbyte* p0, sbyte* p1, uint p2);
+    internal unsafe static extern int strncmp(sbyte* string1, sbyte* string2, uint count);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -173,12 +173,12 @@ internal partial class Module1
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal unsafe static extern void setDemoCutoff(uint p0);
+    internal unsafe static extern void setDemoCutoff(uint nCutoffMS);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal unsafe static extern void internal_log(sbyte* p0);
+    internal unsafe static extern void internal_log(sbyte* text);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -217,7 +217,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal unsafe static extern void* @new(uint p0);
+    internal unsafe static extern void* @new(uint size);
 
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [SuppressUnmanagedCodeSecurity]
@@ -227,12 +227,12 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    internal unsafe static extern void FreeNative(void* p0);
+    internal unsafe static extern void FreeNative(void* ptr);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    internal unsafe static extern void* memmove(void* p0, void* p1, uint p2);
+    internal unsafe static extern void* memmove(void* dest, void* src, uint count);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("MSVCP100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
@@ -242,7 +242,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("MSVCR100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    internal unsafe static extern void delete(void* p0);
+    internal unsafe static extern void delete(void* ptr);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -262,27 +262,27 @@ internal partial class Module1
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal unsafe static extern int encode_to_avchd(void* p0);
+    internal unsafe static extern int encode_to_avchd(void* converter);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void setConverterAppending(void* p0, [MarshalAs(UnmanagedType.U1)] bool p1);
+    internal unsafe static extern void setConverterAppending(void* converter, [MarshalAs(UnmanagedType.U1)] bool bAppending);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal unsafe static extern VDTrimDetails setConverterTrimPoints(void* p0, ulong p1, ulong p2);
+    internal unsafe static extern VDTrimDetails setConverterTrimPoints(void* converter, ulong startMs, ulong endMs);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal unsafe static extern void freeVideoConverter(void* p0);
+    internal unsafe static extern void freeVideoConverter(void* converter);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void* createVideoConverter(sbyte* p0, sbyte* p1, void* p2);
+    internal unsafe static extern void* createVideoConverter(sbyte* infile, sbyte* outfile, void* logger);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -292,7 +292,7 @@ internal partial class Module1
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern int start_file_logging(sbyte* p0);
+    internal unsafe static extern int start_file_logging(sbyte* filename);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
@@ -306,12 +306,12 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern sbyte* getDateTimeShortString(ulong p0);
+    internal unsafe static extern sbyte* getDateTimeShortString(ulong datetime);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal unsafe static extern sbyte* getDateTimeLongString(ulong p0);
+    internal unsafe static extern sbyte* getDateTimeLongString(ulong datetime);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -319,94 +319,94 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern int getModelPulldown(uint p0, uint p1);
+    internal unsafe static extern int getModelPulldown(uint makerCode, uint modelCode);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern sbyte* getModelName(uint p0, uint p1);
+    internal unsafe static extern sbyte* getModelName(uint makerCode, uint modelCode);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal unsafe static extern sbyte* getMakerName(uint p0);
+    internal unsafe static extern sbyte* getMakerName(uint makerCode);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal unsafe static extern void dllAsfSetTitle(int p0, sbyte* p1);
+    internal unsafe static extern void dllAsfSetTitle(int muxer, sbyte* title);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal unsafe static extern void dllAsfSetTrimDetails(int p0, VDTrimDetails* p1);
+    internal unsafe static extern void dllAsfSetTrimDetails(int muxer, VDTrimDetails* trim);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal unsafe static extern void dllAsfSetShowTimeCode(int p0, [MarshalAs(UnmanagedType.U1)] bool p1, int p2, int p3, ulong p4, sbyte* p5);
+    internal unsafe static extern void dllAsfSetShowTimeCode(int muxer, [MarshalAs(UnmanagedType.U1)] bool bShow, int maker, int model, ulong datetime, sbyte* setupFile);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern void dllAsfSetAppending(int p0, [MarshalAs(UnmanagedType.U1)] bool p1);
+    internal static extern void dllAsfSetAppending(int muxer, [MarshalAs(UnmanagedType.U1)] bool bAppending);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void dllAsfSetDOFAdjustment(int p0, [MarshalAs(UnmanagedType.U1)] bool p1);
+    internal static extern void dllAsfSetDOFAdjustment(int muxer, [MarshalAs(UnmanagedType.U1)] bool bAdjustment);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void dllAsfSetPulldown(int p0, [MarshalAs(UnmanagedType.U1)] bool p1);
+    internal static extern void dllAsfSetPulldown(int muxer, [MarshalAs(UnmanagedType.U1)] bool bPulldown);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void dllAsfSetVideoType(int p0, int p1);
-
-    [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
-    [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern void dllAsfSetQuality(int p0, int p1, int p2, int p3, int p4);
-
-    [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern void dllAsfSetDisplaySize(int p0, int p1, int p2);
-
-    [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern void dllAsfSetTopFrameFirst(int p0, [MarshalAs(UnmanagedType.U1)] bool p1);
+    internal static extern void dllAsfSetVideoType(int muxer, int videoType);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern void dllAsfSetDeinterlaceType(int p0, int p1);
+    internal static extern void dllAsfSetQuality(int muxer, int complexity, int qp, int maxKeyFrameDist, int numBFrames);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern int dllAsfConvert(int p0, sbyte* p1, sbyte* p2, VDVideoInfo* p3, sbyte* p4);
+    internal static extern void dllAsfSetDisplaySize(int muxer, int width, int height);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal unsafe static extern int dllAsfSetProcessPath(sbyte* p0, int p1, [MarshalAs(UnmanagedType.U1)] bool p2);
-
-    [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
-    [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern void dllAsfEndFullConversion(int p0);
+    internal static extern void dllAsfSetTopFrameFirst(int muxer, [MarshalAs(UnmanagedType.U1)] bool b);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void dllAsfInitFullConversion(int p0);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    internal static extern void dllAsfSetDeinterlaceType(int muxer, int nType);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void dllAsfRelease(int p0);
+    internal unsafe static extern int dllAsfConvert(int muxer, sbyte* yuv, sbyte* wav, VDVideoInfo* info, sbyte* outfile);
+
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    internal unsafe static extern int dllAsfSetProcessPath(sbyte* path, int port, [MarshalAs(UnmanagedType.U1)] bool bStart);
+
+    [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    internal static extern void dllAsfEndFullConversion(int muxer);
+
+    [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern void dllAsfInitFullConversion(int muxer);
+
+    [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern void dllAsfRelease(int muxer);
 
     [DllImport("conversionDLL", CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -415,7 +415,7 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void* AllocateNative(uint p0);
+    internal unsafe static extern void* AllocateNative(uint size);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -433,7 +433,7 @@ internal partial class Module1
     [DllImport("KERNEL32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void Sleep(uint p0);
+    internal static extern void Sleep(uint dwMilliseconds);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -459,7 +459,7 @@ internal partial class Module1
     [SpecialName]
     internal unsafe static std._Exception_ptr* ExceptionPtrAssign(std._Exception_ptr* self, std._Exception_ptr* _Rhs)
     {
-        __ExceptionPtrCopy((void*)self, (void*)_Rhs);
+        __ExceptionPtrCopy(self, _Rhs);
         return self;
     }
 
@@ -498,7 +498,7 @@ internal partial class Module1
     }
 
     [SpecialName]
-    internal unsafe static std.bo* AllocatorAssign(std.bo* self, std.bo* other)
+    internal unsafe static std.allocator* AllocatorAssign(std.allocator* self, std.allocator* other)
     {
         return self;
     }
@@ -549,9 +549,9 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool LoggerIsEnabled(VDLogger* self)
     {
-        // Logging reports enabled if the instance flag at offset 16 is set or the global wb is
-        // set.
-        int enabled = ((*((byte*)self + 16) == 0 && !wb) ? 0 : 1);
+        // Logging reports enabled if the instance flag at offset 16 is set or the global
+        // g_logging_enabled is set.
+        int enabled = ((*((byte*)self + 16) == 0 && !g_logging_enabled) ? 0 : 1);
         return (byte)enabled != 0;
     }
 
@@ -572,9 +572,9 @@ internal partial class Module1
         *(int*)self = 0;
     }
 
-    internal unsafe static void MapDestroy(std.cc* self)
+    internal unsafe static void MapDestroy(std.map* self)
     {
-        yc((std.da*)self);
+        TreeEraseAll((std._Tree*)self);
     }
 
     internal unsafe static int VideoReaderGetCount(VideoReader* self)
@@ -645,14 +645,15 @@ internal partial class Module1
         g_received_sigterm = 0;
         g_percentage = -1.0;
 
-        // The FFmpeg registration calls run once per process. The rq flag keeps later global_init
-        // calls from repeating them, while still resetting the abort flag and the percentage.
-        if (!rq)
+        // The FFmpeg registration calls run once per process. The g_ffmpeg_registered flag keeps
+        // later global_init calls from repeating them, while still resetting the abort flag and the
+        // percentage.
+        if (!g_ffmpeg_registered)
         {
             avcodec_register_all();
             avdevice_register_all();
             av_register_all();
-            rq = true;
+            g_ffmpeg_registered = true;
         }
     }
 
@@ -733,7 +734,7 @@ internal partial class Module1
         g_received_sigterm = 1;
     }
 
-    internal unsafe static void NarrowStringTidy(std.bq* self)
+    internal unsafe static void NarrowStringTidy(std.@string* self)
     {
         // A capacity of 16 or more means the characters live in a heap block whose pointer is in
         // the first word. Below that, they sit inline in the 16-byte buffer. After the reset the
@@ -748,17 +749,17 @@ internal partial class Module1
     }
 
     [SpecialName]
-    internal unsafe static std.cb* WideStringCopy(std.cb* self, std.cb* _Right)
+    internal unsafe static std.wstring* WideStringCopy(std.wstring* self, std.wstring* _Right)
     {
         *(int*)((byte*)self + 20) = 7;
         *(int*)((byte*)self + 16) = 0;
         *(short*)self = 0;
-        yi(self, _Right, 0u, uint.MaxValue);
+        WideStringAssign(self, _Right, 0u, uint.MaxValue);
 
         return self;
     }
 
-    internal unsafe static void WideStringTidy(std.cb* self)
+    internal unsafe static void WideStringTidy(std.wstring* self)
     {
         // For wide strings the inline limit is 8 chars, so capacity 7 marks the inline state.
         if (8u <= *((uint*)((byte*)self + 20)))
@@ -770,14 +771,14 @@ internal partial class Module1
         *(short*)self = 0;
     }
 
-    internal unsafe static uint WideStringSize(std.cb* self)
+    internal unsafe static uint WideStringSize(std.wstring* self)
     {
         return (uint)(*(int*)((byte*)self + 16));
     }
 
-    internal unsafe static void PairDtor(std.df* self)
+    internal unsafe static void PairDtor(std.map_pair* self)
     {
-        std.bq* key = (std.bq*)((byte*)self + 4);
+        std.@string* key = (std.@string*)((byte*)self + 4);
         if (16u <= *((uint*)((byte*)key + 20)))
         {
             delete((void*)(*(int*)key));
@@ -787,9 +788,9 @@ internal partial class Module1
         *(sbyte*)key = 0;
     }
 
-    internal unsafe static void PairDtor(std.dg* self)
+    internal unsafe static void PairDtor(std.pair* self)
     {
-        std.bq* key = (std.bq*)((byte*)self + 4);
+        std.@string* key = (std.@string*)((byte*)self + 4);
         if (16u <= *((uint*)((byte*)key + 20)))
         {
             delete((void*)(*(int*)key));
@@ -804,59 +805,59 @@ internal partial class Module1
     }
 
     [SpecialName]
-    internal unsafe static std.db* AllocatorAssign(std.db* self, std.db* other)
+    internal unsafe static std.char_allocator* AllocatorAssign(std.char_allocator* self, std.char_allocator* other)
     {
         return self;
     }
 
-    internal unsafe static std.dj* ValCtor(std.dj* self, std.dd* _Al)
+    internal unsafe static std._String_val* ValCtor(std._String_val* self, std.wchar_allocator* _Al)
     {
         return self;
     }
 
-    internal unsafe static void ValDtor(std.dj* self)
+    internal unsafe static void ValDtor(std._String_val* self)
     {
     }
 
     [SpecialName]
-    internal unsafe static std.dd* AllocatorAssign(std.dd* self, std.dd* other)
+    internal unsafe static std.wchar_allocator* AllocatorAssign(std.wchar_allocator* self, std.wchar_allocator* other)
     {
         return self;
     }
 
-    internal unsafe static std.dq* TreeEnd(std.da* self, std.dq* result)
+    internal unsafe static std._Tree_iterator* TreeEnd(std._Tree* self, std._Tree_iterator* result)
     {
         *(int*)result = *(int*)((byte*)self + 4);
         return result;
     }
 
-    internal unsafe static void ListHeadFree(std.dr* self)
+    internal unsafe static void ListHeadFree(std._Tree_val* self)
     {
         delete((void*)(*(int*)((byte*)self + 4)));
     }
 
-    internal unsafe static std.dm* AllocatorCtor(std.dm* self)
+    internal unsafe static std.pair_allocator* AllocatorCtor(std.pair_allocator* self)
     {
         return self;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool IteratorEquals(std.at* self, std.at* _Right)
+    internal unsafe static bool IteratorEquals(std._Tree_const_iterator* self, std._Tree_const_iterator* _Right)
     {
         return (byte)(*(int*)self == *(int*)_Right ? 1 : 0) != 0;
     }
 
-    internal unsafe static std.ds._Node* IteratorNode(std.dt* self)
+    internal unsafe static std._Tree_nod._Node* IteratorNode(std._Tree_unchecked_const_iterator* self)
     {
-        return (std.ds._Node*)(*(int*)self);
+        return (std._Tree_nod._Node*)(*(int*)self);
     }
 
-    internal unsafe static void Deallocate(std.db* self, sbyte* _Ptr, uint __unnamed001)
+    internal unsafe static void Deallocate(std.char_allocator* self, sbyte* _Ptr, uint __unnamed001)
     {
         delete(_Ptr);
     }
 
-    internal unsafe static void WideStringEos(std.cb* self, uint _Newsize)
+    internal unsafe static void WideStringEos(std.wstring* self, uint _Newsize)
     {
         *(int*)((byte*)self + 16) = (int)_Newsize;
         char* buffer;
@@ -873,101 +874,101 @@ internal partial class Module1
         *(short*)(_Newsize * 2 + (uint)buffer) = 0;
     }
 
-    internal unsafe static void Deallocate(std.dd* self, char* _Ptr, uint __unnamed001)
+    internal unsafe static void Deallocate(std.wchar_allocator* self, char* _Ptr, uint __unnamed001)
     {
         delete(_Ptr);
     }
 
-    internal unsafe static std.df* NodeValue(std.ds._Node* _Pnode)
+    internal unsafe static std.map_pair* NodeValue(std._Tree_nod._Node* _Pnode)
     {
-        return (std.df*)((byte*)_Pnode + 12);
+        return (std.map_pair*)((byte*)_Pnode + 12);
     }
 
     [SpecialName]
-    internal unsafe static std.dm* AllocatorAssign(std.dm* self, std.dm* other)
+    internal unsafe static std.pair_allocator* AllocatorAssign(std.pair_allocator* self, std.pair_allocator* other)
     {
         return self;
     }
 
-    internal unsafe static void Deallocate(std.du* self, std.ds._Node* _Ptr, uint __unnamed001)
+    internal unsafe static void Deallocate(std.node_allocator* self, std._Tree_nod._Node* _Ptr, uint __unnamed001)
     {
         delete(_Ptr);
     }
 
-    internal unsafe static std.dq* IteratorCtor(std.dq* self, std.ds._Node* _Pnode, std.dr* _Plist)
+    internal unsafe static std._Tree_iterator* IteratorCtor(std._Tree_iterator* self, std._Tree_nod._Node* _Pnode, std._Tree_val* _Plist)
     {
         *(int*)self = (int)_Pnode;
         return self;
     }
 
-    internal unsafe static uint WideStringMaxSize(std.cb* self)
+    internal unsafe static uint WideStringMaxSize(std.wstring* self)
     {
         return 2147483646u;
     }
 
-    internal unsafe static std.ds._Node** TreeHead(std.da* self)
+    internal unsafe static std._Tree_nod._Node** TreeHead(std._Tree* self)
     {
-        return (std.ds._Node**)(*(int*)((byte*)self + 4));
+        return (std._Tree_nod._Node**)(*(int*)((byte*)self + 4));
     }
 
-    internal unsafe static std.ds._Node** TreeRoot(std.da* self)
+    internal unsafe static std._Tree_nod._Node** TreeRoot(std._Tree* self)
     {
-        return (std.ds._Node**)(*(int*)((byte*)self + 4) + 4);
+        return (std._Tree_nod._Node**)(*(int*)((byte*)self + 4) + 4);
     }
 
-    internal unsafe static sbyte* NodeColor(std.ds._Node* _Pnode)
+    internal unsafe static sbyte* NodeColor(std._Tree_nod._Node* _Pnode)
     {
         return (sbyte*)((byte*)_Pnode + 44);
     }
 
-    internal unsafe static sbyte* NodeIsNil(std.ds._Node* _Pnode)
+    internal unsafe static sbyte* NodeIsNil(std._Tree_nod._Node* _Pnode)
     {
         return (sbyte*)((byte*)_Pnode + 45);
     }
 
-    internal unsafe static std.ds._Node** NodeLeft(std.ds._Node* _Pnode)
+    internal unsafe static std._Tree_nod._Node** NodeLeft(std._Tree_nod._Node* _Pnode)
     {
-        return (std.ds._Node**)_Pnode;
+        return (std._Tree_nod._Node**)_Pnode;
     }
 
-    internal unsafe static std.ds._Node** NodeParent(std.ds._Node* _Pnode)
+    internal unsafe static std._Tree_nod._Node** NodeParent(std._Tree_nod._Node* _Pnode)
     {
-        return (std.ds._Node**)((byte*)_Pnode + 4);
+        return (std._Tree_nod._Node**)((byte*)_Pnode + 4);
     }
 
-    internal unsafe static std.ds._Node** NodeRight(std.ds._Node* _Pnode)
+    internal unsafe static std._Tree_nod._Node** NodeRight(std._Tree_nod._Node* _Pnode)
     {
-        return (std.ds._Node**)((byte*)_Pnode + 8);
+        return (std._Tree_nod._Node**)((byte*)_Pnode + 8);
     }
 
-    internal unsafe static std.ds* TreeValCtor(std.ds* self, std.au* _Parg, std.dm* _Al)
+    internal unsafe static std._Tree_nod* TreeValCtor(std._Tree_nod* self, std.less* _Parg, std.pair_allocator* _Al)
     {
         return self;
     }
 
-    internal unsafe static std.ds._Node* NodeAllocate(std.du* self, uint _Count)
+    internal unsafe static std._Tree_nod._Node* NodeAllocate(std.node_allocator* self, uint _Count)
     {
-        return (std.ds._Node*)aao(_Count, 0);
+        return (std._Tree_nod._Node*)AllocateNodes(_Count, 0);
     }
 
-    internal unsafe static std.at* IteratorCtor(std.at* self, std.ds._Node* _Pnode, std.dr* _Plist)
+    internal unsafe static std._Tree_const_iterator* IteratorCtor(std._Tree_const_iterator* self, std._Tree_nod._Node* _Pnode, std._Tree_val* _Plist)
     {
         *(int*)self = (int)_Pnode;
         return self;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool IteratorNotEquals(std.at* self, std.at* _Right)
+    internal unsafe static bool IteratorNotEquals(std._Tree_const_iterator* self, std._Tree_const_iterator* _Right)
     {
         return (byte)((byte)(*(int*)self == *(int*)_Right ? 1 : 0) == 0 ? 1 : 0) != 0;
     }
 
-    internal unsafe static char* WideCharAllocate(std.dd* self, uint _Count)
+    internal unsafe static char* WideCharAllocate(std.wchar_allocator* self, uint _Count)
     {
-        return (char*)aap(_Count, 0);
+        return (char*)AllocateWideChars(_Count, 0);
     }
 
-    internal unsafe static uint WideAllocatorMaxSize(std.dd* self)
+    internal unsafe static uint WideAllocatorMaxSize(std.wchar_allocator* self)
     {
         return 2147483647u;
     }
@@ -976,9 +977,9 @@ internal partial class Module1
     /// The right subtree is erased recursively and the left spine iteratively, which limits the
     /// recursion depth. The byte at offset 45 marks the nil sentinel, which is never freed.
     /// </summary>
-    internal unsafe static void TreeErase(std.da* self, std.ds._Node* _Rootnode)
+    internal unsafe static void TreeErase(std._Tree* self, std._Tree_nod._Node* _Rootnode)
     {
-        std.ds._Node* next = _Rootnode;
+        std._Tree_nod._Node* next = _Rootnode;
         if ((*(sbyte*)((byte*)_Rootnode + 45)) != 0)
         {
             return;
@@ -986,12 +987,12 @@ internal partial class Module1
 
         while (true)
         {
-            TreeErase(self, (std.ds._Node*)(*(int*)((byte*)next + 8)));
-            next = (std.ds._Node*)(*(int*)next);
+            TreeErase(self, (std._Tree_nod._Node*)(*(int*)((byte*)next + 8)));
+            next = (std._Tree_nod._Node*)(*(int*)next);
             // The key string is freed at offset 12 + 4 inside the node before the node itself is
             // deleted.
-            std.df* value = (std.df*)((byte*)_Rootnode + 12);
-            std.bq* key = (std.bq*)((byte*)value + 4);
+            std.map_pair* value = (std.map_pair*)((byte*)_Rootnode + 12);
+            std.@string* key = (std.@string*)((byte*)value + 4);
             if (16u <= *((uint*)((byte*)key + 20)))
             {
                 delete((void*)(*(int*)key));
@@ -999,7 +1000,7 @@ internal partial class Module1
             *(int*)((byte*)key + 20) = 15;
             *(int*)((byte*)key + 16) = 0;
             *(sbyte*)key = 0;
-            delete((void*)_Rootnode);
+            delete(_Rootnode);
             _Rootnode = next;
             if ((*(sbyte*)((byte*)next + 45)) == 0)
             {
@@ -1010,23 +1011,23 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static std.ds._Node** TreeRightmost(std.da* self)
+    internal unsafe static std._Tree_nod._Node** TreeRightmost(std._Tree* self)
     {
-        return (std.ds._Node**)(*(int*)((byte*)self + 4) + 8);
+        return (std._Tree_nod._Node**)(*(int*)((byte*)self + 4) + 8);
     }
 
-    internal unsafe static std.dv* NodeAllocatorCtor(std.dv* self, std.au _Parg)
+    internal unsafe static std.dv* NodeAllocatorCtor(std.dv* self, std.less _Parg)
     {
         return self;
     }
 
-    internal unsafe static std.at* IteratorIncrement(std.at* self)
+    internal unsafe static std._Tree_const_iterator* IteratorIncrement(std._Tree_const_iterator* self)
     {
-        aaj((std.dt*)self);
+        IteratorAdvance((std._Tree_unchecked_const_iterator*)self);
         return self;
     }
 
-    internal unsafe static std.dt* IteratorCtor(std.dt* self, std.ds._Node* _Pnode, std.dr* _Plist)
+    internal unsafe static std._Tree_unchecked_const_iterator* IteratorCtor(std._Tree_unchecked_const_iterator* self, std._Tree_nod._Node* _Pnode, std._Tree_val* _Plist)
     {
         *(int*)self = (int)_Pnode;
         return self;
@@ -1039,14 +1040,14 @@ internal partial class Module1
         *_Right = temp;
     }
 
-    internal unsafe static std.df* AddressOf(std.df* _Val)
+    internal unsafe static std.map_pair* AddressOf(std.map_pair* _Val)
     {
         return _Val;
     }
 
-    internal unsafe static void DestroyValue(std.dm* _Alval, std.df* _Pdest)
+    internal unsafe static void DestroyValue(std.pair_allocator* _Alval, std.map_pair* _Pdest)
     {
-        std.bq* key = (std.bq*)((byte*)_Pdest + 4);
+        std.@string* key = (std.@string*)((byte*)_Pdest + 4);
         if (16u <= *((uint*)((byte*)key + 20)))
         {
             delete((void*)(*(int*)key));
@@ -1056,14 +1057,14 @@ internal partial class Module1
         (*(sbyte*)key) = 0;
     }
 
-    internal unsafe static std.du* AllocatorRebind(std.du* self, std.dm* other)
+    internal unsafe static std.node_allocator* AllocatorRebind(std.node_allocator* self, std.pair_allocator* other)
     {
         return self;
     }
 
-    internal unsafe static void AllocatorDestroy(std.dm* self, std.df* _Ptr)
+    internal unsafe static void AllocatorDestroy(std.pair_allocator* self, std.map_pair* _Ptr)
     {
-        std.bq* key = (std.bq*)((byte*)_Ptr + 4);
+        std.@string* key = (std.@string*)((byte*)_Ptr + 4);
         if (16u <= *((uint*)((byte*)key + 20)))
         {
             delete((void*)(*(int*)key));
@@ -1078,9 +1079,9 @@ internal partial class Module1
         return _Arg;
     }
 
-    internal unsafe static void DestroyPair(std.df* _Ptr)
+    internal unsafe static void DestroyPair(std.map_pair* _Ptr)
     {
-        std.bq* key = (std.bq*)((byte*)_Ptr + 4);
+        std.@string* key = (std.@string*)((byte*)_Ptr + 4);
         if (16u <= *((uint*)((byte*)key + 20)))
         {
             delete((void*)(*(int*)key));
@@ -1090,9 +1091,9 @@ internal partial class Module1
         (*(sbyte*)key) = 0;
     }
 
-    internal unsafe static void* PairScalarDeletingDtor(std.df* self, uint flags)
+    internal unsafe static void* PairScalarDeletingDtor(std.map_pair* self, uint flags)
     {
-        std.bq* key = (std.bq*)((byte*)self + 4);
+        std.@string* key = (std.@string*)((byte*)self + 4);
         if (16u <= *((uint*)((byte*)key + 20)))
         {
             delete((void*)(*(int*)key));
@@ -1123,13 +1124,13 @@ internal partial class Module1
         do
         {
             current = *source;
-            (*(sbyte*)((byte*)buffer - (byte*)start + (byte*)source)) = (sbyte)current;
+            (*(sbyte*)((byte*)buffer - (byte*)start + (byte*)source)) = current;
             source++;
         }
         while (current != 0);
 
         // The temporary HGlobal copy is freed here, so only buffer stays valid after the call.
-        Marshal.FreeHGlobal((IntPtr)((void*)start));
+        Marshal.FreeHGlobal((IntPtr)start);
         return buffer;
     }
 
@@ -1255,7 +1256,7 @@ internal partial class Module1
     internal unsafe static int DoNothing(void* cookie)
     {
         // The method exists only as a callback and always returns 0.
-        GC.KeepAlive((object)int.MaxValue);
+        GC.KeepAlive(int.MaxValue);
         return 0;
     }
 
@@ -1264,9 +1265,10 @@ internal partial class Module1
     internal static bool NeedsInitialization()
     {
         int result;
-        // Initialization is needed when one condition (abg) holds and vh is not yet set. It is
-        // also needed when abh holds, vj is not set, and native startup has not begun.
-        if ((abg() && !vh) || (abh() && !vj && __native_startup_state == __enative_startup_state.__uninitialized))
+        // Initialization is needed when one condition (HasPerProcess) holds and
+        // defaultDomainInitializedPerProcess is not yet set. It is also needed when HasNative
+        // holds, defaultDomainInitializedNative is not set, and native startup has not begun.
+        if ((HasPerProcess() && !defaultDomainInitializedPerProcess) || (HasNative() && !defaultDomainInitializedNative && __native_startup_state == __enative_startup_state.__uninitialized))
         {
             result = 1;
         }
@@ -1280,7 +1282,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsUninitialization()
     {
-        return vi;
+        return defaultDomainEntered;
     }
 
     internal static void ResetCurrentDomainInitialized()
@@ -1321,15 +1323,15 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static void InitializeDefaultAppDomain(LanguageSupport* self)
     {
-        GcRootAssign((ha*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        abk();
+        GcRootAssign((gcroot*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        InitializeNative();
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal unsafe static void InitializeUninitializer(LanguageSupport* self)
     {
-        GcRootAssign((ha*)self, "The C++ module failed to load during registration for the unload events.\n");
+        GcRootAssign((gcroot*)self, "The C++ module failed to load during registration for the unload events.\n");
         EventHandler eventHandler = DomainUnload;
         ModuleUninitializer._ModuleUninitializer.AddHandler(eventHandler);
     }
@@ -1343,19 +1345,19 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static int UninitializeDefaultDomainCallback(void* cookie)
     {
-        // The order matters. Exit callbacks run first, then the C runtime is shut down only if vs
-        // shows that it was started here. The startup state is reset so that a later load can
-        // initialise it again.
+        // The order matters. Exit callbacks run first, then the C runtime is shut down only if
+        // defaultDomainInitializedNativeFromCctor shows that it was started here. The startup state
+        // is reset so that a later load can initialise it again.
         _exit_callback();
-        vh = false;
+        defaultDomainInitializedPerProcess = false;
 
-        if (vs)
+        if (defaultDomainInitializedNativeFromCctor)
         {
             _cexit();
             __native_startup_state = __enative_startup_state.__uninitialized;
-            vs = false;
+            defaultDomainInitializedNativeFromCctor = false;
         }
-        vj = false;
+        defaultDomainInitializedNative = false;
 
         return 0;
     }
@@ -1366,15 +1368,15 @@ internal partial class Module1
     internal static void DomainUnload(object source, EventArgs arguments)
     {
         // The Exchange lets only the first unload notification for an initialized domain run
-        // cleanup. When the shared count vk drops to zero, the process-wide teardown acb also
-        // runs.
+        // cleanup. When the shared count allDomainsCount drops to zero, the process-wide teardown
+        // UninitializeDefaultDomain also runs.
         if (currentDomainInitialized != 0 && Interlocked.Exchange(ref currentDomainUninitialized, 1) == 0)
         {
-            bool lastDomain = Interlocked.Decrement(ref vk) == 0;
+            bool lastDomain = Interlocked.Decrement(ref allDomainsCount) == 0;
             _app_exit_callback();
             if (lastDomain)
             {
-                acb();
+                UninitializeDefaultDomain();
             }
         }
     }
@@ -1386,13 +1388,13 @@ internal partial class Module1
     {
         try
         {
-            // This mirrors DomainUnload. It undoes the vk increment done in Initialize and tears
-            // down the process-wide state if this was the last user.
-            bool lastDomain = Interlocked.Decrement(ref vk) == 0;
+            // This mirrors DomainUnload. It undoes the allDomainsCount increment done in Initialize
+            // and tears down the process-wide state if this was the last user.
+            bool lastDomain = Interlocked.Decrement(ref allDomainsCount) == 0;
             UninitializeAppDomain();
             if (lastDomain)
             {
-                acb();
+                UninitializeDefaultDomain();
             }
         }
         catch (Exception ex)
@@ -1406,14 +1408,14 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static LanguageSupport* LanguageSupportCtor(LanguageSupport* self)
     {
-        GcRootCtor((ha*)self);
+        GcRootCtor((gcroot*)self);
         return self;
     }
 
     [SecurityCritical]
     internal unsafe static void LanguageSupportDtor(LanguageSupport* self)
     {
-        GcRootDtor((ha*)self);
+        GcRootDtor((gcroot*)self);
     }
 
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -1422,25 +1424,25 @@ internal partial class Module1
     internal unsafe static void Initialize(LanguageSupport* self)
     {
         // The increment happens inside an empty try with a finally, so the count and the flag
-        // cannot be split by an asynchronous abort. Cleanup then runs only if vk was actually
-        // raised.
+        // cannot be split by an asynchronous abort. Cleanup then runs only if allDomainsCount was
+        // actually raised.
         bool countIncremented = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
             // The GC root holds the message for the current stage, and the catch block uses it as
             // the text of the ModuleLoadException.
-            GcRootAssign((ha*)self, "The C++ module failed to load.\n");
+            GcRootAssign((gcroot*)self, "The C++ module failed to load.\n");
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
             }
             finally
             {
-                Interlocked.Increment(ref vk);
+                Interlocked.Increment(ref allDomainsCount);
                 countIncremented = true;
             }
-            aby(self);
+            RunInitializers(self);
         }
         catch (Exception exceptionToWrap)
         {
@@ -1450,13 +1452,13 @@ internal partial class Module1
             }
             // GcRootGet reads whichever stage message was assigned last, so each init step should
             // assign its own text before it runs.
-            throw new ModuleLoadException(GcRootGet((ha*)self), exceptionToWrap);
+            throw new ModuleLoadException(GcRootGet((gcroot*)self), exceptionToWrap);
         }
     }
 
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal unsafe static ha* GcRootCtor(ha* self)
+    internal unsafe static gcroot* GcRootCtor(gcroot* self)
     {
         // The handle starts with a null target, and its raw value is stored in the first 4 bytes.
         // This assumes pointers are 4 bytes wide.
@@ -1467,7 +1469,7 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static void GcRootDtor(ha* self)
+    internal unsafe static void GcRootDtor(gcroot* self)
     {
         IntPtr intPtr = new IntPtr(*(int*)self);
         GCHandle gCHandle = (GCHandle)intPtr;
@@ -1478,7 +1480,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static ha* GcRootAssign(ha* self, string t)
+    internal unsafe static gcroot* GcRootAssign(gcroot* self, string t)
     {
         IntPtr intPtr = new IntPtr(*(int*)self);
         GCHandle gCHandle = (GCHandle)intPtr;
@@ -1487,7 +1489,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal unsafe static string GcRootGet(ha* self)
+    internal unsafe static string GcRootGet(gcroot* self)
     {
         IntPtr intPtr = new IntPtr(*(int*)self);
         GCHandle gCHandle = (GCHandle)intPtr;
@@ -1513,9 +1515,9 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static void SetLockObject(object value)
     {
-        // lockHandle is cleared before aco stores the new object.
+        // lockHandle is cleared before StoreLockObject stores the new object.
         lockHandle = null;
-        aco(value);
+        StoreLockObject(value);
     }
 
     [DebuggerStepThrough]
@@ -1524,7 +1526,7 @@ internal partial class Module1
     internal static bool IsLockInitialized()
     {
         int result;
-        if (acp() == null)
+        if (GetLockObject() == null)
         {
             result = 0;
         }
@@ -1544,7 +1546,7 @@ internal partial class Module1
         if (!IsLockInitialized())
         {
             lockHandle = null;
-            aco(new object());
+            StoreLockObject(new object());
             lockReferenceCount = 0;
         }
         lockReferenceCount++;
@@ -1554,12 +1556,12 @@ internal partial class Module1
     [SecurityCritical]
     internal static void RemoveLockReference()
     {
-        // When the count reaches zero, acq is called. RemoveLockReference and ReleaseLock must
-        // each be paired with exactly one AddLockReference.
+        // When the count reaches zero, FreeLockObject is called. RemoveLockReference and
+        // ReleaseLock must each be paired with exactly one AddLockReference.
         lockReferenceCount--;
         if (lockReferenceCount == 0)
         {
-            acq();
+            FreeLockObject();
         }
     }
 
@@ -1567,14 +1569,14 @@ internal partial class Module1
     [SecurityCritical]
     internal static void EnterLock()
     {
-        Monitor.Enter(acp());
+        Monitor.Enter(GetLockObject());
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal static void ExitLock()
     {
-        Monitor.Exit(acp());
+        Monitor.Exit(GetLockObject());
     }
 
     [SecurityCritical]
@@ -1587,7 +1589,7 @@ internal partial class Module1
         // exit the lock if the enter succeeded.
         if (IsLockInitialized())
         {
-            Monitor.Enter(acp());
+            Monitor.Enter(GetLockObject());
             result = true;
         }
         return result;
@@ -1601,7 +1603,7 @@ internal partial class Module1
         bool result = false;
         if (IsLockInitialized())
         {
-            Monitor.Exit(acp());
+            Monitor.Exit(GetLockObject());
             result = true;
         }
         return result;
@@ -1623,7 +1625,7 @@ internal partial class Module1
         lockReferenceCount--;
         if (lockReferenceCount == 0)
         {
-            acq();
+            FreeLockObject();
         }
     }
 
@@ -1636,14 +1638,13 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, delegate*<void>** __ponexitend_e, delegate*<void>** __ponexitbegin_e)
     {
-        bool lockTaken = true;
         delegate*<void> registered = null;
         if (func == null)
         {
             return -1;
         }
 
-        if (TryEnterLock() == lockTaken)
+        if (TryEnterLock())
         {
             try
             {
@@ -1665,7 +1666,7 @@ internal partial class Module1
                             // bytes) grow by only 2048 bytes, to 6144.
                             uint byteSize = *__pexit_list_size * 4u;
                             uint growth = byteSize < 2048u ? byteSize : 2048u;
-                            IntPtr grown = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)(byteSize + growth)));
+                            IntPtr grown = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(byteSize + growth)));
                             // end is rebuilt from usedBytes because ReAllocHGlobal may move the
                             // block, which leaves the old end pointer dangling.
                             end = (delegate*<void>*)((byte*)grown.ToPointer() + usedBytes);
@@ -1679,7 +1680,7 @@ internal partial class Module1
                         {
                             // If the large growth fails, a second attempt asks for only two extra
                             // slots (8 bytes), and the capacity is raised by the same two.
-                            IntPtr grown = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)(*__pexit_list_size * 4u + 8u)));
+                            IntPtr grown = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(*__pexit_list_size * 4u + 8u)));
                             end = (delegate*<void>*)((byte*)grown.ToPointer() + ((byte*)end - (byte*)begin));
                             begin = (delegate*<void>*)grown.ToPointer();
                             *__pexit_list_size = *__pexit_list_size + 2u;
@@ -1718,14 +1719,13 @@ internal partial class Module1
         // _initatexit_m and _initatexit_app_domain both start their list with 128 bytes, which is
         // 32 four-byte slots. The begin and end pointers are set equal and encoded, so the list
         // starts empty.
-        bool enter = true;
         int result = 0;
-        if (InitializeLock() == enter)
+        if (InitializeLock())
         {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
-            vx = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
-            vy = vx;
-            vw = 32u;
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32u;
             result = 1;
         }
         return result;
@@ -1735,10 +1735,9 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static int _initatexit_app_domain()
     {
-        bool enter = true;
         // If lock setup fails, no list is created, yet this method still returns 1, unlike
         // _initatexit_m.
-        if (InitializeLock() == enter)
+        if (InitializeLock())
         {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
             __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(intPtr.ToPointer());

@@ -170,8 +170,8 @@ namespace conversionDLL
         public static void setDemoCutoff(int nCutoffMS)
             => Module1.setDemoCutoffSize((uint)nCutoffMS);
 
-        public static void setMaxFilesToProcess(int nMax)
-            => Module1._setMaxFramesToProcess(nMax);
+        public static void setMaxFramesToProcess(int nFrames)
+            => Module1._setMaxFramesToProcess(nFrames);
         
         public static void setFileSize(long nSize)
             => Module1._setFileSize(nSize);
@@ -229,8 +229,8 @@ namespace conversionDLL
             // Field offsets here are fixed: codec count at 0, 8-byte file size at 16, maker and
             // model at 24 and 28, 8-byte datetime at 32. The codec records begin right after that,
             // at 40.
-            details.bit_rate = Module1.adh(context); 
-            details.duration = Module1.adg(context);
+            details.bit_rate = Module1.GetVideoInfoBitRate(context); 
+            details.duration = Module1.GetVideoInfoDuration(context);
             details.file_size = *(long*)((byte*)context + 16);
             details.nCodecs = *(int*)context;
             // Start time is always reported as 0, whatever the block holds.
@@ -261,7 +261,7 @@ namespace conversionDLL
             details.aspect_ratio_height = *(int*)((byte*)codec + 560);
             // The frame rate is a double at record offset 544, scaled by 1000 and truncated toward
             // zero, so 50.0 becomes 50000 and any fraction below a thousandth is dropped.
-            details.fps1000 = (int)(((double)*(double*)((byte*)codec + 544)) * 1000.0);
+            details.fps1000 = (int)(*(double*)((byte*)codec + 544) * 1000.0);
             return details;
         }
 
@@ -305,7 +305,7 @@ namespace conversionDLL
         {
             // The buffer holds three bytes a character (the most an ANSI or UTF-8 form takes) plus
             // one for the terminator; the loop copies up to and including the null byte.
-            var ptr = (sbyte*)Module1.adv((uint)(txt.Length * 3 + 1));
+            var ptr = (sbyte*)Module1.AllocateBuffer((uint)(txt.Length * 3 + 1));
             var p = (sbyte*)Marshal.StringToHGlobalAnsi(txt).ToPointer();
             for (var s = p; ; s++)
             {

@@ -9,28 +9,28 @@ namespace std
     internal struct _Exception_ptr { }
     internal struct _Iterator_base0 { }
     internal struct _Iterator_base12 { }
-    internal struct at { }
-    internal struct au { }
-    internal struct bo { }
-    internal struct bq { }
-    internal struct cb { }
-    internal struct cc { }
-    internal struct da { }
-    internal struct db { }
-    internal struct dd { }
-    internal struct df { }
-    internal struct dg { }
+    internal struct _Tree_const_iterator { }
+    internal struct less { }
+    internal struct allocator { }
+    internal struct @string { }
+    internal struct wstring { }
+    internal struct map { }
+    internal struct _Tree { }
+    internal struct char_allocator { }
+    internal struct wchar_allocator { }
+    internal struct map_pair { }
+    internal struct pair { }
     internal struct di { }
-    internal struct dj { }
-    internal struct dm { }
-    internal struct dq { }
-    internal struct dr { }
-    internal struct ds
+    internal struct _String_val { }
+    internal struct pair_allocator { }
+    internal struct _Tree_iterator { }
+    internal struct _Tree_val { }
+    internal struct _Tree_nod
     {
         internal struct _Node { }
     }
-    internal struct dt { }
-    internal struct du { }
+    internal struct _Tree_unchecked_const_iterator { }
+    internal struct node_allocator { }
     internal struct dv { }
     internal struct exception { }
     internal struct ios_base
@@ -78,7 +78,7 @@ internal struct VDTrimDetails
 
 internal struct FormatDetails { }
 internal struct CodecDetails { }
-internal struct ha { }
+internal struct gcroot { }
 internal struct _GUID { }
 internal struct _SECURITY_ATTRIBUTES { }
 internal struct _EXCEPTION_POINTERS { }

@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 
 // The C++ runtime support types that Module1's start-up and shutdown code names.
-namespace c
+namespace CrtImplementationDetails
 {
     internal class Progress
     {
@@ -16,7 +16,7 @@ namespace c
 
     /// <summary>
     /// Native holder of the GC root (a GCHandle) whose target is the message for the current
-    /// load stage; Module1 treats it as an "ha".
+    /// load stage; Module1 treats it as a "gcroot".
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     internal struct LanguageSupport

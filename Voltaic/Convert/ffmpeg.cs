@@ -181,7 +181,7 @@ namespace Voltaic.Convert
 
         public static void setMaxFramesToProcess(int nFrames)
         {
-            Decoder.setMaxFilesToProcess(nFrames);
+            Decoder.setMaxFramesToProcess(nFrames);
         }
 
         public static void setFileSize(long nSize)
