@@ -175,8 +175,7 @@ namespace AxSHEDPLAYER3Lib
                 throw new AxHost.InvalidActiveXStateException("addMovie", AxHost.ActiveXInvokeKind.MethodInvoke);
             }
             // Whatever the control returns, including error values, is returned unchanged.
-            int c = this.ocx.addMovie(movieFile);
-            return c;
+            return this.ocx.addMovie(movieFile);
         }
         
         // 

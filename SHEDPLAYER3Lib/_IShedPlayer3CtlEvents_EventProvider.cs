@@ -15,13 +15,11 @@ namespace SHEDPLAYER3Lib
 		private IConnectionPoint m_ConnectionPoint;
 		private void Init()
 		{
-			IConnectionPoint cp = null;
 			// This is the ID of the event interface that FindConnectionPoint matches against the
 			// container's connection points.
-			Guid temp = new Guid(new byte[] { 35,55,180,14,135,109,242,73,156,253,44,135,104,205,136,144 });
+			Guid eventInterface = typeof(_IShedPlayer3CtlEvents).GUID;
 
-			m_ConnectionPointContainer.FindConnectionPoint( ref temp, out cp );
-			m_ConnectionPoint = (IConnectionPoint) cp;
+			m_ConnectionPointContainer.FindConnectionPoint( ref eventInterface, out m_ConnectionPoint );
 			m_aEventSinkHelpers = new System.Collections.ArrayList();
 		}
 		public void add_TrimChanged( _IShedPlayer3CtlEvents_TrimChangedEventHandler handler )
