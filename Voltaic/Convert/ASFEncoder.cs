@@ -43,8 +43,8 @@ namespace Voltaic.Convert
 
             // The muxer reports success as 0 and failure as any other value. Here that is mapped
             // to true or false, and the actual code is not kept.
-            int debugWrite = muxer.Convert(yuv_file, wav_file, info, out_file);
-            if (debugWrite == 0)
+            int result = muxer.Convert(yuv_file, wav_file, info, out_file);
+            if (result == 0)
                 bSuccess = true;
             else
                 bSuccess = false;
@@ -94,11 +94,7 @@ namespace Voltaic.Convert
         /// </summary>
         public static int setProcessPath(string path, int port, bool bStart)
         {
-            int retVal;
-
-            retVal = conversionDLL.ASFMuxer.SetProcessPath(path, port, bStart);
-
-            return retVal;
+            return conversionDLL.ASFMuxer.SetProcessPath(path, port, bStart);
         }
 
         public void setPulldown(bool bPulldown)

@@ -200,7 +200,7 @@ namespace Voltaic.Convert
                 inverse_telecine = true;
                 pulldownCode = Settings.Default.invTelecineType;
             }
-            else if (Settings.Default.deinterlacingType == 0)
+            else if (Settings.Default.deinterlacingType == VoltaicConstants.DEINTERLACING_TYPE_NONE)
             {
                 deinterlace = false;
                 inverse_telecine = false;                
@@ -322,20 +322,17 @@ namespace Voltaic.Convert
                 dup = (ConvProgress)progress.Clone();
                 if (processor == Processor.FFMPEG)
                 {
-                    double perc = ffmpeg.getPercentage();
-                    dup.percentage = perc;
+                    dup.percentage = ffmpeg.getPercentage();
 
                 }
                 else if (processor == Processor.ASFMUXER)
                 {
-                    double perc = ffmpeg.getPercentage();
-                    dup.percentage = perc;
+                    dup.percentage = ffmpeg.getPercentage();
                     
                 }
                 else if (processor == Processor.NATIVEAVCHD)
                 {
-                    double perc = ffmpeg.getPercentage();
-                    dup.percentage = perc;
+                    dup.percentage = ffmpeg.getPercentage();
                     
                 }
                 else
@@ -373,7 +370,7 @@ namespace Voltaic.Convert
         private bool checkOutputDir(String infile)
         {
             // if the output is going to the same folder as the source file, keep the source file type
-            if (Settings.Default.outputDirectoryType == 0)
+            if (Settings.Default.outputDirectoryType == (int)VoltaicUtils.OutputDirectoryType.SAME_AS_SOURCE)
             {
                 Settings.Default.outputDirectoryLocation = VoltaicUtils.extractDirectory(infile);
                 outDir = Settings.Default.outputDirectoryLocation;
@@ -449,8 +446,7 @@ namespace Voltaic.Convert
                 lock (this)
                 {
                     progress.status = ConvStatus.ERROR;
-                    String detail = "Unable to process the audio format in the video file";
-                    progress.details = detail;
+                    progress.details = "Unable to process the audio format in the video file";
                     progress.bShowError = true;
                 }
                 return;
@@ -611,58 +607,58 @@ namespace Voltaic.Convert
                 }
 				// ############# FFmpeg part
 
-				ffmpeg ff1 = new ffmpeg();
+				ffmpeg ff = new ffmpeg();
 
 				try {
-					ff1.Open();
+					ff.Open();
 
                     // The raw YUV input carries no header, so rate and size must be set before
                     // "-i" for ffmpeg to interpret it.
-                    ff1.SetOption("r", frame_rate);
-					ff1.SetOption("s", size);
+                    ff.SetOption("r", frame_rate);
+					ff.SetOption("s", size);
                     if (files.yuv_file.StartsWith("pipe\\")) {
-                        ff1.SetOption("i", "\\\\.\\" + files.yuv_file);
+                        ff.SetOption("i", "\\\\.\\" + files.yuv_file);
                     } else {
-                        ff1.SetOption("i", files.yuv_file);
+                        ff.SetOption("i", files.yuv_file);
                     }
 
                     if (!skip_audio)
                     {
-                        ff1.SetOption("i", files.audio_input_file);
-						ff1.SetOption("ac", audio_channels);
-						ff1.SetOption("ab", audio_bitrate);
+                        ff.SetOption("i", files.audio_input_file);
+						ff.SetOption("ac", audio_channels);
+						ff.SetOption("ab", audio_bitrate);
 
                         if (finalFormat==FORMAT_MOV)
                         {
-                            ff1.SetOption("acodec", qtacodec);
+                            ff.SetOption("acodec", qtacodec);
                         }
                         else
                         {
-                            ff1.SetOption("acodec", acodec);
+                            ff.SetOption("acodec", acodec);
                         }
                         // A codec tag is only passed when it is exactly four characters long.
                         if ((atag != null) && (atag.Length == 4))
-                            ff1.SetOption("atag", atag);
+                            ff.SetOption("atag", atag);
                     }
 
                     if (finalFormat == FORMAT_MOV)
                     {
-                        ff1.SetOption("vcodec", qtvcodec);
+                        ff.SetOption("vcodec", qtvcodec);
                     }
                     else
                     {
-                        ff1.SetOption("vcodec", vcodec);
+                        ff.SetOption("vcodec", vcodec);
                     }
 					if ((vtag!=null)&&(vtag.Length==4))
-                        ff1.SetOption("vtag", vtag);
-                    ff1.SetOption("aspect", aspect);
-                    ff1.SetOption("b", bit_rate);
+                        ff.SetOption("vtag", vtag);
+                    ff.SetOption("aspect", aspect);
+                    ff.SetOption("b", bit_rate);
                     if (deinterlace)
-                        ff1.SetOption("deinterlace", "");
+                        ff.SetOption("deinterlace", "");
 
                     // A failed or stopped encode leaves a partial file, deleted in the finally block.
                     bDeleteAVIOnError = true;
-                    ff1.Execute(outfile);
+                    ff.Execute(outfile);
 
                     lock (this)
                     {
@@ -676,7 +672,7 @@ namespace Voltaic.Convert
                         progress.status = ConvStatus.INPROGRESS;
                     }
                 } finally {
-					ff1.Close();
+					ff.Close();
 				}
 				// ############# Final Stage
                     
@@ -818,15 +814,15 @@ namespace Voltaic.Convert
             else
                 ext = ".wmv";
 
-            String filename1 = outDir + "\\" + outname + ext;
+            String uniqueName = outDir + "\\" + outname + ext;
 
             int nAttempt = 0;
-            while (File.Exists(filename1) && nAttempt<1000000)
+            while (File.Exists(uniqueName) && nAttempt<1000000)
             {
                 nAttempt++;
-                filename1 = outDir + "\\" + outname + "_" + nAttempt + ext;
+                uniqueName = outDir + "\\" + outname + "_" + nAttempt + ext;
             }
-            return filename1;
+            return uniqueName;
         }
 
         /// <summary>
@@ -843,8 +839,7 @@ namespace Voltaic.Convert
             qtvcodec = readSetting("qtvcodec", qtvcodec);
             qtacodec = readSetting("qtacodec", qtacodec);
             aspect = readSetting("aspect", aspect);
-            String blah = System.Convert.ToString(deinterlace);
-            String def = readSetting("deinterlace", blah);
+            String def = readSetting("deinterlace", System.Convert.ToString(deinterlace));
             // The comparison ignores case, so "true" works as for the flags below, and the default
             // from Boolean.ToString ("True") round-trips.
             deinterlace = "True".Equals(def, StringComparison.OrdinalIgnoreCase);
@@ -916,31 +911,31 @@ namespace Voltaic.Convert
                 }
 
                 Delete(outfile);
-                ffmpeg ff1 = new ffmpeg();
+                ffmpeg ff = new ffmpeg();
 
 				try {
-					ff1.Open();
+					ff.Open();
 
-                    ff1.SetOption("r", frame_rate);
-					ff1.SetOption("s", size);
-					ff1.SetOption("i", infile);
+                    ff.SetOption("r", frame_rate);
+					ff.SetOption("s", size);
+					ff.SetOption("i", infile);
 
-					ff1.SetOption("ac", audio_channels);
-					ff1.SetOption("ab", audio_bitrate);
+					ff.SetOption("ac", audio_channels);
+					ff.SetOption("ab", audio_bitrate);
 
-					ff1.SetOption("acodec", acodec);
+					ff.SetOption("acodec", acodec);
                     if ((atag != null) && (atag.Length == 4))
-                        ff1.SetOption("atag", atag);
+                        ff.SetOption("atag", atag);
 
-                    ff1.SetOption("vcodec", vcodec);
+                    ff.SetOption("vcodec", vcodec);
 					if ((vtag!=null)&&(vtag.Length==4))
-                        ff1.SetOption("vtag", vtag);
-                    ff1.SetOption("aspect", aspect);
-                    ff1.SetOption("b", bit_rate);
+                        ff.SetOption("vtag", vtag);
+                    ff.SetOption("aspect", aspect);
+                    ff.SetOption("b", bit_rate);
                     if (deinterlace)
-                        ff1.SetOption("deinterlace", "");
+                        ff.SetOption("deinterlace", "");
 
-                    ff1.Execute(outfile);
+                    ff.Execute(outfile);
                     lock (this)
                     {
                         if (bStopping)
@@ -954,7 +949,7 @@ namespace Voltaic.Convert
                         log.endStage("Written out file to "+outfile);
                     }                    
                 } finally {
-					ff1.Close();
+					ff.Close();
 				}
 			} catch (Exception e) {
 				lock (this)
@@ -981,11 +976,10 @@ namespace Voltaic.Convert
                 myAudioCodec = qtacodec;
                 myVideoCodec = qtvcodec;
             }
-            String val = "video options:\n\tframe rate = "+frame_rate+"\n\tsize = "+size
+            return "video options:\n\tframe rate = "+frame_rate+"\n\tsize = "+size
             +"\n\taudio codec = "+myAudioCodec+"\n\taudio channels = "+audio_channels+"\n\taudio bit rate = "+audio_bitrate
             +"\n\tvideo codec = "+myVideoCodec+"\n\taspect ratio = "+aspect
             +"\n\tbit rate = "+bit_rate+"\n\tdeinterlace = "+deinterlace+"\n";
-            return val;
         }
 
         private String renderASFOptions()
@@ -995,13 +989,12 @@ namespace Voltaic.Convert
             {
                 resolution = Settings.Default.youtubeResolution.ToString();
             }
-            String val = ("Conversion Options\n\tExtract Full Audio = " + (extractAudio ? "true" : "false")
+            return ("Conversion Options\n\tExtract Full Audio = " + (extractAudio ? "true" : "false")
             + "\n\tOutput Resolution = " + resolution
             + "\n\tQuality =  (" + complexity + ", " + qp + ", " + maxKeyFrameDist + ", " + numBFrames + ")"
             + "\n\tDeinterlacing = " + Settings.Default.deinterlacingType
             + "\n\tInverse telecine = " + inverse_telecine
             + "\n");
-            return val;
         }
 
         /// <summary>
@@ -1096,8 +1089,7 @@ namespace Voltaic.Convert
                     lock (this)
                     {
                         progress.status = ConvStatus.ERROR;
-                        String detail = "Windows Media Format is not installed, cannot complete final step. Please see DaldeBex FAQ (http://daldebex.example/volpc-faq) for more details.";
-                        progress.details = detail;
+                        progress.details = "Windows Media Format is not installed, cannot complete final step. Please see DaldeBex FAQ (http://daldebex.example/volpc-faq) for more details.";
                         progress.bShowError = true;
                     }
                     return;
@@ -1142,8 +1134,7 @@ namespace Voltaic.Convert
                 lock (this)
                 {
                     progress.status = ConvStatus.ERROR;
-                    String detail = "Unable to process the audio format in the video file";
-                    progress.details = detail;
+                    progress.details = "Unable to process the audio format in the video file";
                     progress.bShowError = true;
                 }
                 return;
@@ -1355,18 +1346,18 @@ namespace Voltaic.Convert
                     asfEncoder.setQuality(complexity, qp, maxKeyFrameDist, numBFrames);
                     bool bRes = false;
                         asfEncoder.setDeinterlaceType(Settings.Default.deinterlacingType);
-                        int reso = Settings.Default.outputResolution;
+                        int resolution = Settings.Default.outputResolution;
                         if (Settings.Default.outputFormat == FORMAT_YOUTUBE)
                         {
-                            reso = Settings.Default.youtubeResolution;
+                            resolution = Settings.Default.youtubeResolution;
                         }
                         // Resolution setting 1 gives 1280x720 and 2 gives 960x540. Anything else
                         // passes -1,-1, which keeps the source size.
-                        if (reso == 1)
+                        if (resolution == VoltaicConstants.OUTPUT_RESOLUTION_720)
                         {
                             asfEncoder.setDisplaySize(1280, 720);
                         }
-                        else if (reso==2)
+                        else if (resolution == VoltaicConstants.OUTPUT_RESOLUTION_540)
                         {
                             asfEncoder.setDisplaySize(960, 540);
                         }
@@ -1453,8 +1444,7 @@ namespace Voltaic.Convert
 						return;
 					}
 					progress.status = ConvStatus.ERROR;
-                    String detail = null;
-                    detail = e.Message;
+                    String detail = e.Message;
 					progress.details = detail;
 					progress.bShowError = false;
 					log.endOnError(detail);
@@ -1628,8 +1618,7 @@ namespace Voltaic.Convert
                             return;
                         }
                         progress.status = ConvStatus.ERROR;
-                        String detail = null;
-                        detail = e2.Message;
+                        String detail = e2.Message;
                         progress.details = detail;
                         progress.bShowError = false;
                         log.endOnError(detail);

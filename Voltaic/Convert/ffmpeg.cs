@@ -9,6 +9,7 @@ namespace Voltaic.Convert
     using System.Runtime.InteropServices;
     using System.Text;
     using System.Threading;
+    using Voltaic.Util;
 
     /// <summary>
     /// Holds a file's container details. The private pointer fields are native strings that
@@ -116,21 +117,21 @@ namespace Voltaic.Convert
         /// </summary>
         private static void getFormatDetails(IntPtr ptr, ref FormatDetails details)
         {
-            FormatDetailsClass class2 = Decoder.getFormatDetails(ptr);
-            details.album = class2.album;
-            details.author = class2.author;
-            details.bit_rate = class2.bit_rate;
-            details.comment = class2.comment;
-            details.copyright = class2.copyright;
-            details.duration = class2.duration;
-            details.file_size = class2.file_size;
-            details.format_name = class2.format_name;
-            details.nCodecs = class2.nCodecs;
-            details.start_time = class2.start_time;
-            details.title = class2.title;
-            details.datetime = class2.datetime;
-            details.makerCode = class2.makerCode;
-            details.modelCode = class2.modelCode;
+            FormatDetailsClass nativeDetails = Decoder.getFormatDetails(ptr);
+            details.album = nativeDetails.album;
+            details.author = nativeDetails.author;
+            details.bit_rate = nativeDetails.bit_rate;
+            details.comment = nativeDetails.comment;
+            details.copyright = nativeDetails.copyright;
+            details.duration = nativeDetails.duration;
+            details.file_size = nativeDetails.file_size;
+            details.format_name = nativeDetails.format_name;
+            details.nCodecs = nativeDetails.nCodecs;
+            details.start_time = nativeDetails.start_time;
+            details.title = nativeDetails.title;
+            details.datetime = nativeDetails.datetime;
+            details.makerCode = nativeDetails.makerCode;
+            details.modelCode = nativeDetails.modelCode;
         }
 
         /// <summary>
@@ -139,24 +140,24 @@ namespace Voltaic.Convert
         /// </summary>
         private static void getCodecDetails(IntPtr ptr, int i, ref CodecDetails details)
         {
-            CodecDetailsClass class2 = Decoder.getCodecDetails(ptr, i);
-            details.aspect_ratio_den = class2.aspect_ratio_height;
-            details.aspect_ratio_num = class2.aspect_ratio_width;
-            details.bit_rate = class2.bit_rate;
-            details.channels = class2.channels;
-            details.codec_id = class2.codec_id;
-            details.codec_id_name = class2.codec_id_name;
-            details.codec_type = class2.codec_type;
-            details.codec_type_name = class2.codec_type_name;
-            details.delay = class2.delay;
-            details.duration = class2.duration;
-            details.fps1000 = class2.fps1000;
-            details.height = class2.height;
-            details.name = class2.name;
-            details.nFrames = class2.nFrames;
-            details.sample_rate = class2.sample_rate;
-            details.start_time = class2.start_time;
-            details.width = class2.width;
+            CodecDetailsClass nativeDetails = Decoder.getCodecDetails(ptr, i);
+            details.aspect_ratio_den = nativeDetails.aspect_ratio_height;
+            details.aspect_ratio_num = nativeDetails.aspect_ratio_width;
+            details.bit_rate = nativeDetails.bit_rate;
+            details.channels = nativeDetails.channels;
+            details.codec_id = nativeDetails.codec_id;
+            details.codec_id_name = nativeDetails.codec_id_name;
+            details.codec_type = nativeDetails.codec_type;
+            details.codec_type_name = nativeDetails.codec_type_name;
+            details.delay = nativeDetails.delay;
+            details.duration = nativeDetails.duration;
+            details.fps1000 = nativeDetails.fps1000;
+            details.height = nativeDetails.height;
+            details.name = nativeDetails.name;
+            details.nFrames = nativeDetails.nFrames;
+            details.sample_rate = nativeDetails.sample_rate;
+            details.start_time = nativeDetails.start_time;
+            details.width = nativeDetails.width;
         }
 
         public static IntPtr convertFormatContext24p(IntPtr info)
@@ -253,8 +254,7 @@ namespace Voltaic.Convert
         /// </summary>
         public bool CreateThumbnailFile(string infile, string outfile, int width, int height)
         {
-            int num = createThumbnailFile(infile, outfile, width, height);
-            return (num == 0);
+            return createThumbnailFile(infile, outfile, width, height) == 0;
         }
 
         /// <summary>Determines the audio format from the codec of the second stream</summary>
@@ -266,15 +266,15 @@ namespace Voltaic.Convert
             // case-sensitive.
             getCodecDetails(info, 1, ref details);
             if (details.codec_id_name == "AC3")
-                return 1;
+                return VoltaicConstants.AUDIO_FORMAT_AC3;
             else if (details.codec_id_name == "WAV" || details.codec_id_name == "sowt")
-                return 2;
+                return VoltaicConstants.AUDIO_FORMAT_WAV;
             else if (details.codec_id_name == "LPCM")
-                return 3;
+                return VoltaicConstants.AUDIO_FORMAT_LPCM;
             else if (details.codec_id_name == "ms" || details.codec_id_name == "ADPCM")
-                return 4;
+                return VoltaicConstants.AUDIO_FORMAT_ADPCM;
             else
-                return 0;
+                return VoltaicConstants.AUDIO_FORMAT_UNKNOWN;
         }
 
         public FormatDetails GetFileDetails(string filename, int nSeqSize)
@@ -284,21 +284,20 @@ namespace Voltaic.Convert
                 // Clears the log first so that, on failure, the error text contains only the
                 // output from this open attempt.
                 Logger.clearLog();
-                IntPtr p = IntPtr.Zero;
                 FormatDetails details = new FormatDetails();
                 details.nSeqSize = nSeqSize;
-                p = getFormatContext(filename, nSeqSize);
+                IntPtr p = getFormatContext(filename, nSeqSize);
                 if (p == IntPtr.Zero)
                 {
                     LogManager manager = new LogManager();
                     string logText = manager.getLogText();
-                    string str2 = "Initialising MultiStream";
+                    string marker = "Initialising MultiStream";
                     // Drops the log text up to and including the marker so the exception shows
                     // only what followed it. If the marker is missing, the whole log is kept.
-                    int index = logText.IndexOf(str2);
+                    int index = logText.IndexOf(marker);
                     if (index >= 0)
                     {
-                        logText = logText.Substring(index + str2.Length);
+                        logText = logText.Substring(index + marker.Length);
                     }
                     throw new Exception("Error Details:\n" + logText);
                 }
@@ -320,11 +319,11 @@ namespace Voltaic.Convert
                 freeFormatContext(p);
                 return details;
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                // Rethrowing with "throw exception2" resets the stack trace to this method.
+                // Rethrowing with "throw exception" resets the stack trace to this method.
                 Logger.getLog();
-                throw exception2;
+                throw exception;
             }
         }
 
@@ -406,7 +405,7 @@ namespace Voltaic.Convert
         public void Execute(string outfile)
         {
             // Waits 5000 ms before starting the encoder.
-            Thread.Sleep(0x1388);
+            Thread.Sleep(5000);
             string file = "lib/ffmpeg.exe";
             string arguments = this.ffmpeg_args + " " + quoteArgument(outfile);
             Logger.log("FFMPEG " + arguments);
@@ -421,7 +420,7 @@ namespace Voltaic.Convert
             Process process = Process.Start(info);
             currentProcess = process;
             StreamReader ffmpegOutputStreamReader = process.StandardError;
-            string str = "";
+            string line = "";
             // Busy-polls until the process exits. Lines written after EndOfStream was last checked
             // but before the exit may not be logged. currentProcess stays set during this loop so
             // that doabort can kill the process.
@@ -429,8 +428,8 @@ namespace Voltaic.Convert
             {
                 while (!ffmpegOutputStreamReader.EndOfStream)
                 {
-                    str = ffmpegOutputStreamReader.ReadLine() + "\n";
-                    Logger.log(str);
+                    line = ffmpegOutputStreamReader.ReadLine() + "\n";
+                    Logger.log(line);
                 }
             }
             currentProcess = null;
@@ -464,9 +463,9 @@ namespace Voltaic.Convert
 
         public static string getLogFileName()
         {
-            string str = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             // The log file sits next to the executing assembly.
-            return (str + @"\voltaichd_startup.log");
+            return (directory + @"\voltaichd_startup.log");
         }
 
         /// <summary>

@@ -19,8 +19,7 @@ namespace Voltaic.Convert
         /// </summary>
         public static void splitMTSFile(string infile, int nSeqSize, string video_outfile, string audio_outfile)
         {
-            int num = split_mts(infile, nSeqSize, video_outfile, audio_outfile);
-            if (num < 0)
+            if (split_mts(infile, nSeqSize, video_outfile, audio_outfile) < 0)
             {
                 throw new Exception("Unable to perform mts file split");
             }
@@ -32,8 +31,7 @@ namespace Voltaic.Convert
         /// </summary>
         public static void splitMTSWithTrim(string infile, int nSeqSize, string video_outfile, string audio_outfile, conversionDLL.TrimPoints trim)
         {
-            int num = conversionDLL.Decoder.splitMTSWithTrim(infile, nSeqSize, video_outfile, audio_outfile, trim);
-            if (num < 0)
+            if (conversionDLL.Decoder.splitMTSWithTrim(infile, nSeqSize, video_outfile, audio_outfile, trim) < 0)
             {
                 throw new Exception("Unable to perform mts file split");
             }

@@ -38,13 +38,13 @@ namespace Voltaic.UI
 			//
 			// Pull languages from the language file now.
 			//
-			ResourceManager rmt = new ResourceManager("Voltaic.UI.Resources.Language", Assembly.GetExecutingAssembly());
-			this.Text = rmt.GetString("convertNotice.Text");
-			this.doNotShowCheckBox.Text = rmt.GetString("doNotShowAgain.Text");
-			this.cancelButton.Text = rmt.GetString("cancelButton.Text");
-			this.continueButton.Text = rmt.GetString("continueButton.Text");
-			AVCHDMessage = rmt.GetString("convertAVCHDMessage.Text");
-			AVIMessage = rmt.GetString("convertAVIMessage.Text");
+			ResourceManager language = new ResourceManager("Voltaic.UI.Resources.Language", Assembly.GetExecutingAssembly());
+			this.Text = language.GetString("convertNotice.Text");
+			this.doNotShowCheckBox.Text = language.GetString("doNotShowAgain.Text");
+			this.cancelButton.Text = language.GetString("cancelButton.Text");
+			this.continueButton.Text = language.GetString("continueButton.Text");
+			AVCHDMessage = language.GetString("convertAVCHDMessage.Text");
+			AVIMessage = language.GetString("convertAVIMessage.Text");
 		}
 
 		/// <summary>

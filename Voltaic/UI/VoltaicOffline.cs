@@ -131,10 +131,10 @@ namespace Voltaic.UI
 			//
 			// Pull languages from the language file now.
 			//
-			ResourceManager rmt = new ResourceManager("Voltaic.UI.Resources.Language", Assembly.GetExecutingAssembly());
+			ResourceManager language = new ResourceManager("Voltaic.UI.Resources.Language", Assembly.GetExecutingAssembly());
 			// This runs after InitializeComponent so the language file text replaces the designer
 			// text. The button takes the "closeButton" string because it only closes the form.
-			this.cancelButton.Text = rmt.GetString("closeButton.Text");
+			this.cancelButton.Text = language.GetString("closeButton.Text");
 		}
 
 		private void OfflineActivationForm_Load(object sender, System.EventArgs e)
@@ -190,16 +190,16 @@ namespace Voltaic.UI
 			//
 			// Pull languages from the language file now.
 			//
-			ResourceManager rmt = new ResourceManager("Voltaic.UI.Resources.Language", Assembly.GetExecutingAssembly());
+			ResourceManager language = new ResourceManager("Voltaic.UI.Resources.Language", Assembly.GetExecutingAssembly());
 			// These lines must follow InitializeComponent, or its built-in English text would
 			// overwrite them.
-			this.Text = rmt.GetString("CredentialForm.Title.Text");
-			labelTitle.Text = rmt.GetString("CredentialForm.Desc.Text");
-			labelDOMAIN.Text = rmt.GetString("DomainLabel.Text");
-			labelUSER.Text = rmt.GetString("UserLabel.Text");
-			labelPASSWORD.Text = rmt.GetString("PasswordLabel.Text");
-			buttonOK.Text = rmt.GetString("okButton.Text");
-			buttonCancel.Text = rmt.GetString("cancelButton.Text");
+			this.Text = language.GetString("CredentialForm.Title.Text");
+			labelTitle.Text = language.GetString("CredentialForm.Desc.Text");
+			labelDOMAIN.Text = language.GetString("DomainLabel.Text");
+			labelUSER.Text = language.GetString("UserLabel.Text");
+			labelPASSWORD.Text = language.GetString("PasswordLabel.Text");
+			buttonOK.Text = language.GetString("okButton.Text");
+			buttonCancel.Text = language.GetString("cancelButton.Text");
 		}
 
 		public String getUser()
@@ -237,10 +237,10 @@ namespace Voltaic.UI
 
 		private void CredentialForm_Load(object sender, System.EventArgs e)
 		{
-            System.Security.Principal.WindowsIdentity usr = System.Security.Principal.WindowsIdentity.GetCurrent();
+            System.Security.Principal.WindowsIdentity identity = System.Security.Principal.WindowsIdentity.GetCurrent();
 
-            this.textUSER.Text = usr.Name.Substring(usr.Name.IndexOf('\\') + 1);
-            this.textDOMAIN.Text = usr.Name.Contains("\\") ? usr.Name.Split('\\')[0] : Environment.UserDomainName;
+            this.textUSER.Text = identity.Name.Substring(identity.Name.IndexOf('\\') + 1);
+            this.textDOMAIN.Text = identity.Name.Contains("\\") ? identity.Name.Split('\\')[0] : Environment.UserDomainName;
             
 			// The password box has TabIndex 0 and takes focus, so the user can type the password
 			// and press Enter to accept.

@@ -28,9 +28,7 @@ namespace Voltaic.Util {
         public static String getShortVersionString() {
             Version version = getVersionInfo();
 
-            String output;
-            output = version.Major + "." + version.Minor + "." + version.Build + "." + version.Revision;
-            return output;
+            return version.Major + "." + version.Minor + "." + version.Build + "." + version.Revision;
         }
 
         /// <summary>

@@ -100,7 +100,7 @@ namespace Voltaic.Util
 
         public const int DEINTERLACING_TYPE_NONE = 0;
         public const int DEINTERLACING_TYPE_FAST = 1;
-        public const int DEINTERLACING_TYPE_MOTIONDETECTIOn = 2;
+        public const int DEINTERLACING_TYPE_MOTIONDETECTION = 2;
 
         /// <summary>
         /// The cutoff is in milliseconds: 10000 ms is 10 seconds.

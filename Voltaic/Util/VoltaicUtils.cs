@@ -31,11 +31,11 @@ namespace Voltaic.Util
 		public static string convertFrameRate(double fps)
 		{
 			// Send the fps value to a string, but convert "," to "."
-			System.Globalization.CultureInfo cI = System.Globalization.CultureInfo.InvariantCulture;
+			System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.InvariantCulture;
 			// The invariant culture always uses "." as the decimal separator. For example, 29.97
 			// gives "29.97" even where the user culture writes "29,97".
-			System.Globalization.NumberFormatInfo nFI = (System.Globalization.NumberFormatInfo)cI.GetFormat(typeof(System.Globalization.NumberFormatInfo));
-			return System.Convert.ToString(fps, nFI);
+			System.Globalization.NumberFormatInfo numberFormat = (System.Globalization.NumberFormatInfo)culture.GetFormat(typeof(System.Globalization.NumberFormatInfo));
+			return System.Convert.ToString(fps, numberFormat);
 		}
 
 		/// <summary>
@@ -270,7 +270,7 @@ namespace Voltaic.Util
 			// cells never match.
 			for(int i = 0; i < fileConversionList.RowCount; i++)
 			{
-				String rowFile = (String)fileConversionList.Rows[i].Cells[1].Value;
+				String rowFile = (String)fileConversionList.Rows[i].Cells[VoltaicConstants.COL_FILENAME].Value;
 				if(rowFile != null && filename != null && rowFile.Equals(filename))
 				{
 					retVal = true;
