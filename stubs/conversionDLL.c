@@ -186,8 +186,8 @@ static void progress_line(const char *line, double seconds)
  * Runs argv[0] from the PATH with no input. Its standard error goes to the log; its standard
  * output is returned in *output when asked for (free it), is read as ffmpeg's -progress report of
  * an output of progress_seconds when that is above 0, or goes to the log too. An abortable run is
- * killed once the abort flag is set. Returns the exit status, or -1 when it could not run or was
- * killed.
+ * sent SIGTERM once the abort flag is set, on which ffmpeg stops and still closes its output as a
+ * readable file. Returns the exit status, or -1 when it could not run or was stopped.
  */
 static int run(char *const argv[], char **output, int abortable, double progress_seconds)
 {
@@ -224,7 +224,7 @@ static int run(char *const argv[], char **output, int abortable, double progress
     int open_fds = 2;
     while (open_fds > 0) {
         if (abortable && g_received_sigterm && !killed)
-            killed = kill(pid, SIGKILL) == 0;
+            killed = kill(pid, SIGTERM) == 0;
         if (poll(fds, 2, abortable ? 100 : -1) < 0) {
             if (errno == EINTR)
                 continue;
