@@ -16,7 +16,7 @@ namespace Voltaic.UI
 {
 	/// <summary>
 	/// The main window: the list of clips to convert, the previewer of the selected clip, and the
-	/// menus that start every job.
+	/// menus that start everything the program does.
 	/// </summary>
 	public class mainForm : System.Windows.Forms.Form
 	{

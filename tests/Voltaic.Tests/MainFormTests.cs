@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Voltaic.Tests
 {
-    /// <summary>The main window's jobs, through its own menus and handlers.</summary>
+    /// <summary>What the main window does, through its own menus and handlers.</summary>
     public class MainFormTests : IDisposable
     {
         private readonly mainForm form = new mainForm();
