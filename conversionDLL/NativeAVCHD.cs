@@ -280,8 +280,8 @@ namespace conversionDLL
         public static void freeFormatContext(IntPtr p) 
             => Module1._freeFormatContext(p.ToPointer());
 
-        public static string getMakerName(int modelCode)
-            => new String(Module1.getMakerName((uint)modelCode));
+        public static string getMakerName(int makerCode)
+            => new String(Module1.getMakerName((uint)makerCode));
         
         public static string getModelName(int makerCode, int modelCode)
             => new String(Module1.getModelName((uint)makerCode, (uint)modelCode));
